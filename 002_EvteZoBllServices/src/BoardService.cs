@@ -86,7 +86,7 @@ public class BoardService
         // writes it back.
         var open = await _db.Orders.AsNoTracking()
             .Where(o => o.EventId == station.EventId
-                     && o.Status != OrderStatus.Picked
+                     && o.Status != OrderStatus.Delivered
                      && o.Status != OrderStatus.Cancelled
                      && o.Items.Any(i => categoryIds.Contains(i.CategoryId) && !i.IsDelivered))
             .Include(o => o.Items.Where(i => categoryIds.Contains(i.CategoryId) && !i.IsDelivered))
@@ -220,11 +220,11 @@ public class BoardService
                 .FirstOrDefaultAsync(o => o.Id == orderId);
 
             // Picked and cancelled orders are not advanced.
-            if (order == null || order.Status is OrderStatus.Picked or OrderStatus.Cancelled)
+            if (order == null || order.Status is OrderStatus.Delivered or OrderStatus.Cancelled)
                 return;
 
             // Ohne Abgabeverfolgung gilt eine fertige Position sofort als abgegeben.
-            var deliveredHere = target == OrderItemStatus.Finished && station.Event.SkipDeliveryTracking;
+            var deliveredHere = target == OrderItemStatus.Ready && station.Event.SkipDeliveryTracking;
 
             // Only this station's items change. Items of other stations keep their status.
             foreach (var item in order.Items.Where(i => categoryIds.Contains(i.CategoryId)))
@@ -233,7 +233,7 @@ public class BoardService
 
                 // Each move to InProgress overwrites PreparedBy with the current member, including
                 // on a repeated advance.
-                if (target == OrderItemStatus.InProgress)
+                if (target == OrderItemStatus.InPreparation)
                     item.PreparedBy = memberName;
 
                 if (deliveredHere)
@@ -248,7 +248,7 @@ public class BoardService
             // This must run after RecomputeOrderStatus, which skips Picked orders. Setting Picked
             // first would stop the order from ever getting its derived status.
             if (deliveredHere && order.Items.All(i => i.IsDelivered))
-                order.Status = OrderStatus.Picked;
+                order.Status = OrderStatus.Delivered;
 
             // Marking Status modified means the order row itself is written on every save, even
             // when only items changed.
@@ -280,23 +280,23 @@ public class BoardService
                 .Where(o => o.EventId == eventId
                          && o.Status != OrderStatus.Cancelled
                          && o.Items.Any(i => !i.IsDelivered
-                             && (includeUnprepared || i.Status == OrderItemStatus.Finished)))
+                             && (includeUnprepared || i.Status == OrderItemStatus.Ready)))
                 .ToListAsync();
 
             foreach (var order in orders)
             {
                 foreach (var item in order.Items
                     .Where(i => !i.IsDelivered
-                        && (includeUnprepared || i.Status == OrderItemStatus.Finished)))
+                        && (includeUnprepared || i.Status == OrderItemStatus.Ready)))
                 {
                     // With includeUnprepared, items still Open or InProgress jump straight to
                     // Finished as they are delivered.
-                    item.Status = OrderItemStatus.Finished;
+                    item.Status = OrderItemStatus.Ready;
                     item.IsDelivered = true;
                     item.DeliveredAt = DateTime.UtcNow;
                 }
-                if (order.Status != OrderStatus.Picked && order.Items.All(i => i.IsDelivered))
-                    order.Status = OrderStatus.Picked;
+                if (order.Status != OrderStatus.Delivered && order.Items.All(i => i.IsDelivered))
+                    order.Status = OrderStatus.Delivered;
                 IncludeOrderInConcurrencyCheck(order);
             }
 
@@ -371,7 +371,7 @@ public class BoardService
 
             // A picked order can only be reverted when the event has no delivery tracking, since
             // delivery was then set automatically by AdvanceAsync.
-            if (order.Status == OrderStatus.Picked && !undoDelivered)
+            if (order.Status == OrderStatus.Delivered && !undoDelivered)
                 return;
 
             var items = order.Items.Where(i => categoryIds.Contains(i.CategoryId)).ToList();
@@ -386,15 +386,15 @@ public class BoardService
                 return;
 
             // Ein Schritt zurück: fertig → in Arbeit, in Arbeit → offen.
-            OrderItemStatus? up = items.All(i => i.Status == OrderItemStatus.Finished) ? OrderItemStatus.InProgress
-                : items.Any(i => i.Status == OrderItemStatus.InProgress) ? OrderItemStatus.Open
+            OrderItemStatus? up = items.All(i => i.Status == OrderItemStatus.Ready) ? OrderItemStatus.InPreparation
+                : items.Any(i => i.Status == OrderItemStatus.InPreparation) ? OrderItemStatus.New
                 : null;
             if (up is not { } up2) return; // kein Rückgang möglich
 
             foreach (var item in items)
             {
                 item.Status = up2;
-                if (up2 == OrderItemStatus.Open)
+                if (up2 == OrderItemStatus.New)
                     item.PreparedBy = null;
 
                 if (undoDelivered)
@@ -407,8 +407,8 @@ public class BoardService
             // Picked is lowered to Confirmed first because RecomputeOrderStatus leaves Picked
             // untouched. The recompute below then replaces Confirmed with the status derived from
             // the items.
-            if (order.Status == OrderStatus.Picked)
-                order.Status = OrderStatus.Confirmed;
+            if (order.Status == OrderStatus.Delivered)
+                order.Status = OrderStatus.InProgress;
 
             RecomputeOrderStatus(order);
             IncludeOrderInConcurrencyCheck(order);
@@ -425,7 +425,7 @@ public class BoardService
         await _db.Orders.AsNoTracking()
             .Include(o => o.Items)
             .Include(o => o.Table)
-            .Where(o => o.EventId == eventId && o.Status == OrderStatus.Finished)
+            .Where(o => o.EventId == eventId && o.Status == OrderStatus.Ready)
             .OrderBy(o => o.CreatedAt)
             .ToListAsync();
 
@@ -447,9 +447,9 @@ public class BoardService
             .Include(o => o.Table)
             .Include(o => o.PaymentMethod)
             .Where(o => o.EventId == eventId
-                     && o.Status != OrderStatus.Picked
+                     && o.Status != OrderStatus.Delivered
                      && o.Status != OrderStatus.Cancelled
-                     && o.Items.Any(i => i.Status == OrderItemStatus.Finished && !i.IsDelivered))
+                     && o.Items.Any(i => i.Status == OrderItemStatus.Ready && !i.IsDelivered))
             .OrderBy(o => o.CreatedAt)
             .ToListAsync();
 
@@ -467,7 +467,7 @@ public class BoardService
 
                 // Erst abholbereit, wenn alle Positionen dieser Station fertig
                 // und noch nicht abgegeben sind.
-                if (!items.All(i => i.Status == OrderItemStatus.Finished && !i.IsDelivered))
+                if (!items.All(i => i.Status == OrderItemStatus.Ready && !i.IsDelivered))
                 {
                     continue;
                 }
@@ -517,7 +517,7 @@ public class BoardService
             .Include(o => o.Items)
             .Include(o => o.Table)
             .Where(o => o.EventId == eventId && o.TableId == tableId
-                     && o.Status != OrderStatus.Picked && o.Status != OrderStatus.Cancelled)
+                     && o.Status != OrderStatus.Delivered && o.Status != OrderStatus.Cancelled)
             .OrderBy(o => o.CreatedAt)
             .ToListAsync();
 
@@ -559,7 +559,7 @@ public class BoardService
                 item.IsDelivered = true;
                 item.DeliveredAt = DateTime.UtcNow;
             }
-            order.Status = OrderStatus.Picked;
+            order.Status = OrderStatus.Delivered;
 
             await _db.SaveChangesAsync();
             saved = order;
@@ -602,7 +602,7 @@ public class BoardService
 
             var dirty = false;
             foreach (var item in order.Items.Where(i =>
-                catIds.Contains(i.CategoryId) && i.Status == OrderItemStatus.Finished && !i.IsDelivered))
+                catIds.Contains(i.CategoryId) && i.Status == OrderItemStatus.Ready && !i.IsDelivered))
             {
                 item.IsDelivered = true;
                 item.DeliveredAt = DateTime.UtcNow;
@@ -615,7 +615,7 @@ public class BoardService
                 return;
 
             if (order.Items.All(i => i.IsDelivered))
-                order.Status = OrderStatus.Picked;
+                order.Status = OrderStatus.Delivered;
 
             IncludeOrderInConcurrencyCheck(order);
             await _db.SaveChangesAsync();
@@ -717,16 +717,16 @@ public class BoardService
     // orders are left unchanged.
     private static void RecomputeOrderStatus(Order order)
     {
-        if (order.Status is OrderStatus.Picked or OrderStatus.Cancelled)
+        if (order.Status is OrderStatus.Delivered or OrderStatus.Cancelled)
             return;
 
         var items = order.Items.ToList();
         // All returns true for an empty collection, so an order without items counts as Finished.
-        if (items.All(i => i.Status == OrderItemStatus.Finished))
-            order.Status = OrderStatus.Finished;
-        else if (items.Any(i => i.Status != OrderItemStatus.Open))
-            order.Status = OrderStatus.Confirmed;
+        if (items.All(i => i.Status == OrderItemStatus.Ready))
+            order.Status = OrderStatus.Ready;
+        else if (items.Any(i => i.Status != OrderItemStatus.New))
+            order.Status = OrderStatus.InProgress;
         else
-            order.Status = OrderStatus.Pending;
+            order.Status = OrderStatus.New;
     }
 }

@@ -72,7 +72,7 @@ public class EventService
             Currency = NormalizeCurrency(currency) ?? await GetClubCurrencyAsync(),
             SkipDeliveryTracking = ResolveDeliveryTracking(skipDeliveryTracking, skipStationTracking),
             SkipStationTracking = skipStationTracking,
-            Status = EventStatus.Setup,
+            Status = EventStatus.Draft,
         };
         _db.Events.Add(ev);
         await _db.SaveChangesAsync();
@@ -189,7 +189,7 @@ public class EventService
             Currency = original.Currency,
             SkipDeliveryTracking = original.SkipDeliveryTracking,
             SkipStationTracking = original.SkipStationTracking,
-            Status = EventStatus.Setup,
+            Status = EventStatus.Draft,
         };
         _db.Events.Add(copy);
         // The copy's Id is used as EventId for every row added below.

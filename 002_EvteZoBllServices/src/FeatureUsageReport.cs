@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using EvteZo.Common.Interfaces;
 
 namespace EvteZo.Bll.Services;
 

@@ -90,7 +90,7 @@ public class FeatureUsageService
             .Where(o => o.Event.EventDate <= period.To && o.Event.EndDate >= period.From);
         // Cancelled orders are excluded from all rows except the cancellation row, which is
         // measured against every order.
-        var valid = orders.Where(o => o.Status != Dal.Enums.OrderStatus.Cancelled);
+        var valid = orders.Where(o => o.Status != Common.Enums.OrderStatus.Cancelled);
         var paid = valid.Where(o => o.IsPaid);
 
         // The club basis counts every club with an event in the period, including clubs whose
@@ -112,7 +112,7 @@ public class FeatureUsageService
         await Add(0, valid, o => o.VisitorSessionId == null);
         rows[1].Values.Add(await SplitOrdersAsync(valid, clubs));
         await Add(2, valid, o => o.Note != null && o.Note != string.Empty);
-        await Add(3, orders, o => o.Status == Dal.Enums.OrderStatus.Cancelled);
+        await Add(3, orders, o => o.Status == Common.Enums.OrderStatus.Cancelled);
         // The basis here is only paid, non-cancelled orders.
         await Add(4, paid, o => o.PaymentMethodId != null);
     }
@@ -122,17 +122,14 @@ public class FeatureUsageService
     /// </summary>
     private async Task<UsageValue> SplitOrdersAsync(IQueryable<Dal.Entities.Order> orders, int clubBasis)
     {
-        // Count orders without materializing them: the distinct number of stations the
-        // active positions of an order use decides which of the two rows it belongs to
+        // Count orders without materializing them: the distinct stations an order's positions go
+        // to, through the categories each station prepares
         var orderStations = _db.OrderItems.IgnoreQueryFilters().AsNoTracking()
-            .Where(i => i.Article.Script != Dal.Enums.ArticleScript.FreierBetrag &&
-                        !(i.IsCancelled && i.ReplacementId == null))
-            .Select(i => new { i.OrderId, i.Article.StationId })
+            .Join(_db.StationCategories.IgnoreQueryFilters(), i => i.CategoryId, sc => sc.CategoryId,
+                (i, sc) => new { i.OrderId, sc.StationId })
             .Distinct();
 
-        // An order counts only when its remaining positions use more than one distinct station.
-        // Free-amount positions and cancelled positions without a replacement are left out, so an
-        // order with two stations but one fully cancelled position counts as single-station.
+        // An order counts only when its positions go to more than one distinct station.
         var matching = orders.Where(o => orderStations.Count(s => s.OrderId == o.Id) > 1);
 
         return new UsageValue(
@@ -148,7 +145,7 @@ public class FeatureUsageService
         var to = period.To.ToDateTime(TimeOnly.MaxValue);
 
         var receipts = _db.MailLogs.AsNoTracking().Where(m =>
-            m.Status == Dal.Enums.MailStatus.Sent &&
+            m.Status == Common.Enums.MailStatus.Sent &&
             m.Subject.StartsWith("Quittung Bestellung #") &&
             m.CreatedAt >= from && m.CreatedAt <= to);
 
@@ -159,59 +156,12 @@ public class FeatureUsageService
             await receipts.Where(m => m.TenantId != null).Select(m => m.TenantId).Distinct().CountAsync(), null));
     }
 
-    private async Task<IList<UsageGroup>> GetCurrentGroupsAsync()
-    {
-        var clubs = _db.Tenants.AsNoTracking();
-        var activeClubs = await clubs.Select(t => t.Id).Distinct().CountAsync();
-        var articles = _db.Articles.IgnoreQueryFilters().AsNoTracking();
-
-        async Task<UsageRow> Row(string label, System.Linq.Expressions.Expression<Func<Dal.Entities.Article, bool>> predicate)
-        {
-            var matching = articles.Where(predicate);
-            // Current figures have exactly one value, since they are not split by period.
-            var values = new List<UsageValue>(1);
-            values.Add(new UsageValue(
-                await matching.CountAsync(), await articles.CountAsync(),
-                await matching.Select(a => a.TenantId).Distinct().CountAsync(), activeClubs));
-            return new UsageRow(label, null, values);
-        }
-
-        var features = new List<UsageRow>
-        {
-            await Row("Position zur Auslieferung vormerken", a => a.SkipStationTracking),
-            await Row("Vereinsbehälter aktiv", a => a.Script == Dal.Enums.ArticleScript.Becher),
-        };
-
-        // The basis is every account with this role; the used count leaves out demo accounts.
-        var crews = _db.Users.IgnoreQueryFilters().AsNoTracking().Where(u => u.UserRoleId == 7);
-        var actualCrews = crews.Where(u => !u.IsDemoAccount);
-
-        return new List<UsageGroup>
-        {
-            new("Leistungsumfang", features),
-            new("Kommunikation", new[]
-            {
-                SingleRow(
-                    "Personalisierte Mail-Adressen",
-                    "reservierter Bereich </ den persönliche Rollen-Mail-Adressen leiten an die jeweilige Rolle des Vereins weiter",
-                    clubs.Count(t => t.EmailTechAdminLocal != null || t.EmailManagementLocal != null ||
-                                     t.EmailFinanceLocal != null || t.EmailAssistanceLocal != null ||
-                                     t.EmailWebsiteLocal != null || t.EmailPosLocal != null || t.EmailEnjoyLocal != null ||
-                                     t.EmailPrPromotionsLocal != null || t.EmailProcurementLogisticsLocal != null ||
-                                     t.EmailPublicRelationsLocal != null || t.EmailMaterialsLocal != null ||
-                                     t.EmailParkingLocal != null || t.EmailSponsoringLocal != null || t.EmailResolutionAuthorityLocal != null),
-                    activeClubs),
-            }),
-            new("Sonstiges", new[]
-            {
-                await Row("Abrechnung mit Steuer-Option", a => a.SubjectToTax),
-                SingleRow(
-                    "Crew-Konten",
-                    "ohne Veranstalter und Demo-Konten",
-                    await actualCrews.CountAsync(), await crews.CountAsync()),
-            }),
-        };
-    }
+    /// <summary>
+    /// The current figures of the report. This program holds no data for them (article scripts,
+    /// tax options, crew accounts, role mail addresses), so there are none.
+    /// </summary>
+    private Task<IList<UsageGroup>> GetCurrentGroupsAsync() =>
+        Task.FromResult<IList<UsageGroup>>(new List<UsageGroup>());
 
     private IQueryable<Dal.Entities.Event> EventsIn(StatisticsPeriod period) =>
         _db.Events.IgnoreQueryFilters().AsNoTracking()
@@ -232,10 +182,4 @@ public class FeatureUsageService
 
     private static IList<UsageRow> ToRows(IList<RowBuilder> rows) =>
         rows.Select(r => new UsageRow(r.Label, r.Hint, r.Values)).ToList();
-
-    /// <summary>
-    /// Single rows carry no club figures, so both club values are null.
-    /// </summary>
-    private static UsageRow SingleRow(string label, string? hint, int used, int basis) =>
-        new(label, hint, new List<UsageValue> { new UsageValue(used, basis, null, null) });
 }

@@ -297,8 +297,11 @@ public class OrderService
     /// database; other providers number orders in-process instead.
     /// </summary>
     private async Task<int> NextOrderNumberAsync(Guid eventId) =>
-        (await _db.Database.SqlQuery<int>(
-                $"UPDATE Events SET LastOrderNumber = LastOrderNumber + 1 OUTPUT INSERTED.LastOrderNumber AS Value WHERE Id = {eventId}")
+        (await (_db.Database.IsNpgsql()
+                ? _db.Database.SqlQuery<int>(
+                    $"UPDATE \"Events\" SET \"LastOrderNumber\" = \"LastOrderNumber\" + 1 WHERE \"Id\" = {eventId} RETURNING \"LastOrderNumber\" AS \"Value\"")
+                : _db.Database.SqlQuery<int>(
+                $"UPDATE Events SET LastOrderNumber = LastOrderNumber + 1 OUTPUT INSERTED.LastOrderNumber AS Value WHERE Id = {eventId}"))
             .ToListAsync())[0];
 
     private async Task<ServiceResult<Order>> TryPlaceOrderAsync(
@@ -309,7 +312,7 @@ public class OrderService
         var ev = await _db.Events.IgnoreQueryFilters().FirstOrDefaultAsync(e => e.Id == eventId);
         if (ev == null)
             return ServiceResult<Order>.Fail("Anlass nicht gefunden.");
-        if (ev.Status != EventStatus.Running)
+        if (ev.Status != EventStatus.Open)
             return ServiceResult<Order>.Fail("Für diesen Anlass werden derzeit keine Bestellungen angenommen.");
 
         // Non-relational providers number the order in-process on the tracked event.
@@ -326,7 +329,7 @@ public class OrderService
             return order;
         }
 
-        // On SQL Server the counter and order insert share a transaction: a validation failure or
+        // On a relational database the counter and order insert share a transaction: a validation failure or
         // a contention retry inside it rolls the counter back with it, so no number is leaked.
         using var tx = await _db.Database.BeginTransactionAsync();
         // The number is claimed before the order is built. When BuildOrderAsync fails, the method
@@ -389,7 +392,7 @@ public class OrderService
                 Quantity = qty,
                 UnitPrice = ea.Price,
                 // Events without station tracking: the order is born Delivered.
-                Status = ev.SkipStationTracking ? OrderItemStatus.Delivered : OrderItemStatus.New,
+                Status = ev.SkipStationTracking ? OrderItemStatus.Ready : OrderItemStatus.New,
                 IsDelivered = ev.SkipStationTracking,
                 DeliveredAt = ev.SkipStationTracking ? DateTime.UtcNow : null
             });

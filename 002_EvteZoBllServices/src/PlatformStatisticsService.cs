@@ -1,3 +1,4 @@
+using EvteZo.Common.Enums;
 using EvteZo.Dal;
 using EvteZo.Dal.Entities;
 using Microsoft.EntityFrameworkCore;
@@ -78,7 +79,7 @@ public class PlatformStatisticsService
     private async Task<int> CountCustomerVisitsAsync(StatisticsPeriod period)
     {
         return await _db.Orders.IgnoreQueryFilters().AsNoTracking()
-            .Where(o => o.Status != OrderStatus.Storniert
+            .Where(o => o.Status != OrderStatus.Cancelled
                 && o.CustomerName != null && o.CustomerName != ""
                 && o.Event.EventDate <= period.To && o.Event.EndDate >= period.From)
             .Select(o => new { o.EventId, o.CustomerName })
@@ -92,7 +93,7 @@ public class PlatformStatisticsService
     private async Task<IList<CurrencyRevenue>> GetRevenueAsync(StatisticsPeriod period, IQueryable<Event> events)
     {
         var orderTotals = await _db.Orders.IgnoreQueryFilters().AsNoTracking()
-            .Where(o => o.Status != OrderStatus.Storniert
+            .Where(o => o.Status != OrderStatus.Cancelled
                 && o.Event.EventDate <= period.To && o.Event.EndDate >= period.From)
             .GroupBy(o => o.Event.Currency)
             .Select(g => new { Currency = g.Key, Total = g.Sum(o => o.TotalAmount) })

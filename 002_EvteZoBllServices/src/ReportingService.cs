@@ -164,8 +164,8 @@ public class ReportingService
             .Select(g => new
             {
                 g.Key.StationId,
-                NotReady = g.Count(x => x.Status != OrderStatus.Ready),
-                InPreparation = g.Count(x => x.Status == OrderStatus.InProgress)
+                NotReady = g.Count(x => x.Status != OrderItemStatus.Ready),
+                InPreparation = g.Count(x => x.Status == OrderItemStatus.InPreparation)
             })
             .ToListAsync();
         // An order counts as Ready for a station only when every matching item is Ready. It counts

@@ -370,7 +370,7 @@ public class TenantExportService
     private static string StatusText(Common.Enums.OrderStatus status) => status switch
     {
         Common.Enums.OrderStatus.InProgress => "In Arbeit",
-        Common.Enums.OrderStatus.Done => "Fertig",
+        Common.Enums.OrderStatus.Ready => "Fertig",
         Common.Enums.OrderStatus.Delivered => "Ausgeliefert",
         Common.Enums.OrderStatus.Cancelled => "Storniert",
         _ => "Neu",
@@ -381,8 +381,8 @@ public class TenantExportService
     /// </summary>
     private static string StatusText(Common.Enums.OrderItemStatus status) => status switch
     {
-        Common.Enums.OrderItemStatus.InProgress => "In Arbeit",
-        Common.Enums.OrderItemStatus.Done => "Fertig",
+        Common.Enums.OrderItemStatus.InPreparation => "In Arbeit",
+        Common.Enums.OrderItemStatus.Ready => "Fertig",
         _ => "Neu",
     };
 }

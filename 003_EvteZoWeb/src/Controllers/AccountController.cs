@@ -213,7 +213,7 @@ public class AccountController : Controller
             var codes = await _userManager.GenerateNewTwoFactorRecoveryCodesAsync(user, RecoveryCodeCount);
 
             TempData["Success"] = "Die Zwei-Faktor-Authentifizierung ist jetzt aktiv.";
-            return View(nameof(RecoveryCodes), codes?.ToList() ?? new List<string>());
+            return View("RecoveryCodes", codes?.ToList() ?? new List<string>());
         }
 
         if (ModelState.IsValid)
@@ -272,7 +272,7 @@ public class AccountController : Controller
 
         var codes = await _userManager.GenerateNewTwoFactorRecoveryCodesAsync(user, RecoveryCodeCount);
         TempData["Success"] = "Neue Wiederherstellungscodes wurden erzeugt. Die bisherigen gelten nicht mehr.";
-        return View(nameof(RecoveryCodes), codes?.ToList() ?? new List<string>());
+        return View("RecoveryCodes", codes?.ToList() ?? new List<string>());
     }
 
     /// <summary>

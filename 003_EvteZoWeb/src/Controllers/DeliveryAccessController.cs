@@ -126,9 +126,9 @@ namespace EvteZo.Web.Controllers
                 }
             }
 
-            // Bestellung ohne Kundennamen, mit der Tischnummer als Tischlabel.
+            // Bestellung ohne Bemerkung, Kundennamen und Besuchersitzung (von der Crew erfasst).
             var result = await _orders.PlaceOrderAsync(eventId, resolved.Id, quantities,
-                customerName: null, tableLabel: resolved.Label);
+                note: null, customerName: null, visitorSessionId: null);
             if (!result.Succeeded)
             {
                 TempData["Error"] = string.Join(" ", result.Errors);
@@ -262,7 +262,7 @@ namespace EvteZo.Web.Controllers
             if (order == null || order.EventId != eventId) return View("Invalid");
 
             var result = await _orders.CancelOrderAsync(orderId);
-            this.Report(result, successText: "Bestellung wurde storniert.");
+            this.Report(result, successMessage: "Bestellung wurde storniert.");
             // table is carried only so the redirect returns to the same table view.
             return RedirectToAction(nameof(TableOrders), new { eventId, t, table });
         }

@@ -59,7 +59,7 @@ namespace EvteZo.Web.Controllers
 
             // Kleine Vorschau für die Übersicht ableiten.
             var (data, contentType) = UploadedImage.Prepare(image.Data, image.ContentType,
-                maxBytes: ThumbMaxBytes, maxDimension: ThumbMaxDim);
+                maxBytes: ThumbMaxBytes, maxDim: ThumbMaxDim);
             // Ohne Stempel wird nichts zwischengespeichert.
             if (!string.IsNullOrEmpty(v))
                 _cache.Set(cacheKey, new Thumbnail(v, data, contentType), ThumbLifetime);

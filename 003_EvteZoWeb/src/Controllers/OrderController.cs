@@ -39,7 +39,7 @@ public class OrderController : Controller
     public async Task<IActionResult> Menu(Guid eventId, Guid tableId, string? t)
     {
         var context = await _orders.ResolveContextAsync(eventId, tableId);
-        // The signature must match both ids and the event must be Running; either failure shows
+        // The signature must match both ids and the event must be Open; either failure shows
         // the same Invalid view, so a guest cannot tell a bad token from a stopped event.
         if (context is null || !IsTokenValid(t, eventId, tableId, context.Value.Event))
             return View("Invalid");
@@ -227,7 +227,7 @@ public class OrderController : Controller
         HttpContext.UseTenant(order.TenantId);
 
         var context = await _orders.ResolveContextAsync(order.EventId, order.TableId);
-        // Unlike Status, cancelling also requires the event to still be Running, through
+        // Unlike Status, cancelling also requires the event to still be Open, through
         // IsTokenValid.
         if (context is null || !IsTokenValid(t, order.EventId, order.TableId, context.Value.Event))
             return View("Invalid");
@@ -240,11 +240,11 @@ public class OrderController : Controller
     }
 
     /// <summary>
-    /// A valid signature alone is not enough, because the event must also be Running.
+    /// A valid signature alone is not enough, because the event must also be Open.
     /// </summary>
     private bool IsTokenValid(string? token, Guid eventId, Guid tableId, Dal.Entities.Event ev)
     {
-        return QrTokenHelper.Validate(token, eventId, tableId, Secret) && ev.Status == EventStatus.Running;
+        return QrTokenHelper.Validate(token, eventId, tableId, Secret) && ev.Status == EventStatus.Open;
     }
 
     private Guid GetOrCreateSessionId(Guid eventId)

@@ -87,7 +87,7 @@ public class StationBoardController : Controller
             return Unauthorized();
         }
 
-        await _board.AdvanceAsync(stationId, orderId, OrderItemStatus.InProgress, station.Name);
+        await _board.AdvanceAsync(stationId, orderId, OrderItemStatus.InPreparation, station.Name);
         return Ok();
     }
 
@@ -165,9 +165,9 @@ public class StationBoardController : Controller
         // set.
         HttpContext.UseTenant(tenantId.Value);
         var station = await _board.GetStationAsync(stationId);
-        // A missing event, or any status other than Active, rejects the request, so a valid QR
+        // A missing event, or any status other than Open, rejects the request, so a valid QR
         // link stops working once its event is no longer active.
-        if (station?.Event == null || station.Event.Status != EventStatus.Active)
+        if (station?.Event == null || station.Event.Status != EventStatus.Open)
         {
             return null;
         }

@@ -51,8 +51,8 @@ public class OrderHub : Hub
         if (!Guid.TryParse(orderId, out var oid)) return;
         var info = await _orders.GetOrderAuthInfoAsync(oid);
         if (info is null) return;
-        if (!QrTokenHelper.Validate(token, info.Value.eventId, info.Value.tableId, Secret)
-            && !AdminMayWatch(info.Value.tenantId)) return;
+        if (!QrTokenHelper.Validate(token, info.Value.EventId, info.Value.TableId, Secret)
+            && !AdminMayWatch(info.Value.TenantId)) return;
         await Groups.AddToGroupAsync(Context.ConnectionId, OrderGroup(oid));
     }
 

@@ -31,6 +31,10 @@ public class SmtpEmailSender(
     public Task<ServiceResult> SendWithResultAsync(string to, string subject, string htmlBody)
         => SendCoreAsync(to, subject, htmlBody, forceSystem: false);
 
+    /// <summary>Sends with an image inside the mail, referenced from the HTML by its content id.</summary>
+    public Task<ServiceResult> SendWithResultAsync(string to, string subject, string htmlBody, EmailInlineImage? inlineImage)
+        => SendCoreAsync(to, subject, htmlBody, forceSystem: false, inlineImage: inlineImage);
+
     public Task<ServiceResult> SendSystemWithResultAsync(string to, string subject, string htmlBody)
         => SendCoreAsync(to, subject, htmlBody, forceSystem: true);
 
@@ -41,7 +45,7 @@ public class SmtpEmailSender(
     public Task<ServiceResult> SendSystemBroadcastAsync(string to, IReadOnlyCollection<string> bcc, string subject, string htmlBody)
         => SendCoreAsync(to, subject, htmlBody, forceSystem: true, bcc: bcc);
 
-    private async Task<ServiceResult> SendCoreAsync(string to, string subject, string htmlBody, bool forceSystem, IReadOnlyCollection<string>? bcc = null)
+    private async Task<ServiceResult> SendCoreAsync(string to, string subject, string htmlBody, bool forceSystem, IReadOnlyCollection<string>? bcc = null, EmailInlineImage? inlineImage = null)
     {
         var entry = new MailLog { TenantId = tenantProvider.TenantId, ToAddress = bcc is { Count: > 0 } ? $"{to} (+{bcc.Count} Bcc)" : to, Subject = subject, Body = htmlBody, Status = MailStatus.Pending };
         db.MailLogs.Add(entry);
@@ -50,7 +54,7 @@ public class SmtpEmailSender(
         ServiceResult result;
         try
         {
-            await DeliverAsync(to, subject, htmlBody, forceSystem, bcc);
+            await DeliverAsync(to, subject, htmlBody, forceSystem, bcc, inlineImage);
             entry.Status = MailStatus.Sent;
             entry.SentAt = DateTime.UtcNow;
             result = ServiceResult.Success();
@@ -68,7 +72,7 @@ public class SmtpEmailSender(
         return result;
     }
 
-    private async Task DeliverAsync(string to, string subject, string htmlBody, bool forceSystem, IReadOnlyCollection<string>? bcc = null)
+    private async Task DeliverAsync(string to, string subject, string htmlBody, bool forceSystem, IReadOnlyCollection<string>? bcc = null, EmailInlineImage? inlineImage = null)
     {
         var smtp = forceSystem ? await ResolveSystemSmtpAsync() : await ResolveSmtpAsync();
         if (smtp is null)
@@ -86,7 +90,10 @@ public class SmtpEmailSender(
                 message.Bcc.Add(MailboxAddress.Parse(address));
 
         message.Subject = subject;
-        message.Body = new TextPart(MimeKit.Text.TextFormat.Html) { Text = htmlBody };
+        var body = new BodyBuilder { HtmlBody = htmlBody };
+        if (inlineImage is not null)
+            body.LinkedResources.Add(inlineImage.ContentId, inlineImage.Data, ContentType.Parse(inlineImage.ContentType)).ContentId = inlineImage.ContentId;
+        message.Body = body.ToMessageBody();
 
         using (var client = new SmtpClient())
         {

@@ -37,24 +37,25 @@ public static class ConcurrencyRetry
         return false;
     }
 
-    /// <param name="action">The work to retry. Should reach SaveChangesAsync as one unit.</param>
-    /// <param name="reset">Clears the tracker and recalculates the numbers before retrying.</param>
-    public static async Task RunAsync(Func<Task> action, Action reset, int maxAttempts = 10)
+    /// <param name="invoke">The work to retry. Should reach SaveChangesAsync as one unit.</param>
+    /// <param name="onRetry">Clears the tracker and recalculates the numbers before retrying.</param>
+    /// <param name="maxRetries">The number of attempts in all.</param>
+    public static async Task RunAsync(Func<Task> invoke, Action onRetry, int maxRetries = 10)
     {
-        // With maxAttempts 10, attempts 1 to 9 may retry and the tenth failure propagates. A value
+        // With maxRetries 10, attempts 1 to 9 may retry and the tenth failure propagates. A value
         // of 1 or less never retries.
         for (int attempt = 1; ; attempt++)
         {
             try
             {
-                await action();
+                await invoke();
                 return;
             }
-            catch (Exception ex) when (IsRetryable(ex) && attempt < maxAttempts)
+            catch (Exception ex) when (IsRetryable(ex) && attempt < maxRetries)
             {
                 // Reset runs before the pause so the next attempt starts from a cleared tracker
                 // with fresh numbers.
-                reset();
+                onRetry();
                 // A random wait of 5 to 39 ms keeps two clashing saves from retrying in lockstep.
                 await Task.Delay(Random.Shared.Next(5, 40));
             }

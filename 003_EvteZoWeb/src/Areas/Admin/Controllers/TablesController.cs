@@ -60,7 +60,7 @@ public class TablesController : AdminBaseController
     [ValidateAntiForgeryToken]
     public async Task<IActionResult> Delete(System.Guid id, System.Guid eventId)
     {
-        (await _events.DeleteTableAsync(id)).Report(this, "Tisch gelöscht.");
+        this.Report(await _events.DeleteTableAsync(id), "Tisch gelöscht.");
         return RedirectToAction(nameof(Index), new { eventId });
     }
 
@@ -68,7 +68,7 @@ public class TablesController : AdminBaseController
     [ValidateAntiForgeryToken]
     public async Task<IActionResult> DeleteAll(System.Guid eventId)
     {
-        (await _events.DeleteAllTablesAsync(eventId)).Report(this, "Alle Tische wurden gelöscht.");
+        this.Report(await _events.DeleteAllTablesAsync(eventId), "Alle Tische wurden gelöscht.");
         return RedirectToAction(nameof(Index), new { eventId });
     }
 }

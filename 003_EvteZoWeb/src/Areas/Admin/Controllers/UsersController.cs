@@ -88,7 +88,7 @@ public class UsersController : AdminBaseController
     {
         // The success text tells the admin that the user can then sign in with the password only.
         var result = await _userService.ResetTwoFactorAsync(TenantId, id);
-        result.Report(this, "Die Zwei-Faktor-Authentifizierung wurde zurückgesetzt. Der Benutzer kann sich jetzt nur mit dem Passwort anmelden und die App neu einrichten.");
+        this.Report(result, "Die Zwei-Faktor-Authentifizierung wurde zurückgesetzt. Der Benutzer kann sich jetzt nur mit dem Passwort anmelden und die App neu einrichten.");
         return RedirectToAction(nameof(Index));
     }
 }

@@ -69,7 +69,7 @@ public class BoardController : CrewBaseController
 
         // Accept moves the order to InProgress and Complete moves it to Prepared. The acting user
         // name is passed along and may be null.
-        await _board.AdvanceAsync(id, orderId, OrderItemStatus.InProgress, User.Identity?.Name);
+        await _board.AdvanceAsync(id, orderId, OrderItemStatus.InPreparation, User.Identity?.Name);
         // Empty 200; the board's script reloads the cards itself.
         return Ok();
     }
@@ -81,7 +81,7 @@ public class BoardController : CrewBaseController
         if (!await _board.OrderInStationEventAsync(orderId, id))
             return NotFound();
 
-        await _board.AdvanceAsync(id, orderId, OrderItemStatus.Prepared, User.Identity?.Name);
+        await _board.AdvanceAsync(id, orderId, OrderItemStatus.Ready, User.Identity?.Name);
         return Ok();
     }
 
