@@ -17,9 +17,14 @@
         var joined = function () {
             return Promise.resolve(call('subscribe')).then(function () { call('live'); });
         };
+        var started = false;
         function start() {
             call('connecting');
-            conn.start().then(joined).catch(function () {
+            conn.start().then(joined).then(function () {
+                // After a restart the page missed what happened while it was offline.
+                if (started) { call('resync'); }
+                started = true;
+            }).catch(function () {
                 call('down');
                 setTimeout(start, 5000);
             });
