@@ -89,7 +89,7 @@ public class AccountTests(TestApp app) : IClassFixture<TestApp>
             Assert.Equal("/Account/Login", sent.Location());
         }
         var link = Account.Link(await Account.MailAsync(smtp), "/Account/ResetPassword");
-        Assert.Equal(club.AdminEmail, Assert.Single(smtp.ReceivedEmail).ToAddresses.Single().Address);
+        Assert.Equal(club.AdminEmail, Assert.Single(await smtp.Mails()).ToAddresses.Single().Address);
         var token = Regex.Match(link, "[?&]token=([^&]+)").Groups[1].Value;
 
         var invalid = await browser.Submit(link, "/Account/ResetPassword",
@@ -193,12 +193,10 @@ internal static class Account
         return (key, RecoveryCodes(html));
     }
 
-    /// <summary>The body of the first mail; the stand-in files a mail just after answering the sender.</summary>
+    /// <summary>The body of the first mail.</summary>
     public static async Task<string> MailAsync(SimpleSmtpServer smtp)
     {
-        for (var i = 0; i < 100 && smtp.ReceivedEmailCount == 0; i++)
-            await Task.Delay(100);
-        return smtp.ReceivedEmail.First().MessageParts[0].BodyData;
+        return (await smtp.Mails()).First().MessageParts[0].BodyData;
     }
 
     /// <summary>The link to <paramref name="path"/> in a mail, relative to the host.</summary>

@@ -226,7 +226,7 @@ public class AdminMasterdataTests(TestApp app) : IClassFixture<TestApp>
         Assert.Contains("gültige Ziel-E-Mail-Adresse", await browser.Text("/Admin/Settings/Smtp"));
         await browser.Submit("/Admin/Settings/Smtp", "/Admin/Settings/SendTestEmail", ("recipient", "pruefer@test.local"));
         Assert.Contains("Test-E-Mail an pruefer@test.local wurde versendet", await browser.Text("/Admin/Settings/Smtp"));
-        var mail = Assert.Single(server.ReceivedEmail);
+        var mail = Assert.Single(await server.Mails());
         Assert.Equal("verein@test.local", mail.FromAddress.Address);
     }
 

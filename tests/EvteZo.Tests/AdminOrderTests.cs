@@ -40,7 +40,7 @@ public class AdminOrderTests(TestApp app) : IClassFixture<TestApp>
 
         await Post(browser, list, "SendReceipt", beer, club.EventId, ("recipient", " gast@test.local "));
         Assert.Contains("Die Quittung wurde an gast@test.local versendet.", await Text(browser, list));
-        var mail = Assert.Single(smtp.ReceivedEmail);
+        var mail = Assert.Single(await smtp.Mails());
         Assert.Equal("gast@test.local", mail.ToAddresses.Single().Address);
         Assert.StartsWith(ReceiptService.SubjectPrefix + "1", mail.Subject);
 

@@ -183,7 +183,7 @@ public class GuestOrderTests(TestApp app) : IClassFixture<TestApp>
         Assert.Equal(statusUrl, sent.Location());
         Assert.Contains("Die Quittung wurde an gast@test.local versendet.", await browser.Page(statusUrl));
 
-        var mail = Assert.Single(smtp.ReceivedEmail);
+        var mail = Assert.Single(await smtp.Mails());
         Assert.Contains("Quittung Bestellung #1", mail.Subject);
         Assert.Equal("gast@test.local", mail.ToAddresses.Single().Address);
         var log = await app.Db(db => db.MailLogs.SingleAsync(l => l.ToAddress == "gast@test.local" && l.TenantId == club.TenantId));

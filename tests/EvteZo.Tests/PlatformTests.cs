@@ -93,7 +93,7 @@ public class PlatformTests(TestApp app) : IClassFixture<TestApp>
         Assert.Equal("/Platform/Broadcast", sent.Location());
         Assert.Contains("wurde versendet", await browser.Page("/Platform/Broadcast"));
 
-        var mail = Assert.Single(smtp.ReceivedEmail);
+        var mail = Assert.Single(await smtp.Mails());
         Assert.Equal("Wartung am Montag", mail.Headers["Subject"]);
         Assert.Contains("Zeile 1<br>Zeile &lt;2&gt;", mail.MessageParts[0].BodyData);
         static string Info(Club club) => club.AdminEmail.Replace("admin-", "info-");
@@ -130,7 +130,7 @@ public class PlatformTests(TestApp app) : IClassFixture<TestApp>
         using var smtp = await app.SystemSmtpAsync();
         var test = await browser.Submit("/Platform/SystemSmtp", "/Platform/SystemSmtp/SendTestEmail", ("recipient", "pruefer@test.local"));
         Assert.Equal("/Platform/SystemSmtp", test.Location());
-        Assert.Contains("pruefer@test.local", Assert.Single(smtp.ReceivedEmail).ToAddresses.Single().Address);
+        Assert.Contains("pruefer@test.local", Assert.Single(await smtp.Mails()).ToAddresses.Single().Address);
     }
 
     [Fact]

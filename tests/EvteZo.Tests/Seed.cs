@@ -83,6 +83,14 @@ public static class Seed
         return result.Value!.Id;
     }
 
+    /// <summary>The mails received so far, once there are <paramref name="count"/>: the stand-in files a mail just after answering the sender.</summary>
+    public static async Task<SmtpMessage[]> Mails(this SimpleSmtpServer server, int count = 1)
+    {
+        for (var i = 0; i < 100 && server.ReceivedEmailCount < count; i++)
+            await Task.Delay(100);
+        return server.ReceivedEmail;
+    }
+
     /// <summary>Starts a mail server stand-in and makes it the system SMTP of the program.</summary>
     public static async Task<SimpleSmtpServer> SystemSmtpAsync(this TestApp app)
     {
