@@ -48,9 +48,9 @@ public class UserService
             DisplayName = displayName.Trim(),
             TenantId = tenantId,
         };
-        var result = await _userManager.CreateAsync(user, password);
+        var result = ToResult(await _userManager.CreateAsync(user, password));
         if (!result.Succeeded)
-            return ServiceResult.Fail(result.Errors.Select(e => e.Description).ToArray());
+            return result;
 
         await _userManager.AddToRoleAsync(user, Roles.TenantAdmin);
         return ServiceResult.Success();
@@ -81,20 +81,14 @@ public class UserService
         user.DisplayName = displayName.Trim();
         user.Email = email;
         user.UserName = email;
-        var result = await _userManager.UpdateAsync(user);
-        return result.Succeeded
-            ? ServiceResult.Success()
-            : ServiceResult.Fail(result.Errors.Select(e => e.Description).ToArray());
+        return ToResult(await _userManager.UpdateAsync(user));
     }
 
     public async Task<ServiceResult> DeleteUserAsync(Guid tenantId, Guid id)
     {
         var user = await GetUserAsync(tenantId, id);
         if (user == null) return ServiceResult.Fail("Benutzer nicht gefunden.");
-        var result = await _userManager.DeleteAsync(user);
-        return result.Succeeded
-            ? ServiceResult.Success()
-            : ServiceResult.Fail(result.Errors.Select(e => e.Description).ToArray());
+        return ToResult(await _userManager.DeleteAsync(user));
     }
 
     /// <summary>Switches two-factor off and drops the authenticator key and recovery codes.</summary>
@@ -107,4 +101,9 @@ public class UserService
         await _userManager.GenerateNewTwoFactorRecoveryCodesAsync(user, 0);
         return ServiceResult.Success();
     }
+
+    private static ServiceResult ToResult(IdentityResult result) =>
+        result.Succeeded
+            ? ServiceResult.Success()
+            : ServiceResult.Fail(result.Errors.Select(e => e.Description).ToArray());
 }
