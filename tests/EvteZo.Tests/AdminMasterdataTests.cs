@@ -299,17 +299,10 @@ public class AdminMasterdataTests(TestApp app) : IClassFixture<TestApp>
 
 internal static class MultipartBrowser
 {
-    private static readonly Regex Token = new("name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"");
-
-    /// <summary>A page's HTML with entities decoded (the views encode umlauts).</summary>
-    public static async Task<string> Text(this HttpClient browser, string url) => WebUtility.HtmlDecode(await browser.Page(url));
-
     /// <summary>Posts a multipart form (file upload) with the antiforgery token of <paramref name="pageUrl"/>.</summary>
     public static async Task<HttpResponseMessage> PostMultipart(this HttpClient browser, string pageUrl, string action, MultipartFormDataContent form)
     {
-        var token = Token.Match(await browser.Page(pageUrl));
-        Assert.True(token.Success, $"{pageUrl} has no form token");
-        form.Add(new StringContent(WebUtility.HtmlDecode(token.Groups[1].Value)), "__RequestVerificationToken");
+        form.Add(new StringContent(await browser.FormToken(pageUrl)), "__RequestVerificationToken");
         return await browser.PostAsync(action, form);
     }
 }

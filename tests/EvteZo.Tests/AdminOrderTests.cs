@@ -29,7 +29,7 @@ public class AdminOrderTests(TestApp app) : IClassFixture<TestApp>
         // A receipt is refused while the order is unpaid.
         var refused = await Post(browser, list, "SendReceipt", beer, club.EventId, ("recipient", "gast@test.local"));
         Assert.Equal($"/Admin/Orders?eventId={club.EventId}&page=1", refused.Location());
-        Assert.Contains("Eine Quittung ist erst nach der Bezahlung möglich.", await Text(browser, list));
+        Assert.Contains("Eine Quittung ist erst nach der Bezahlung möglich.", await browser.Text(list));
         Assert.Equal(0, smtp.ReceivedEmailCount);
 
         // Pay with a method: it is stored on the order.
@@ -39,17 +39,17 @@ public class AdminOrderTests(TestApp app) : IClassFixture<TestApp>
         Assert.Equal(club.TwintId, paid.PaymentMethodId);
 
         await Post(browser, list, "SendReceipt", beer, club.EventId, ("recipient", " gast@test.local "));
-        Assert.Contains("Die Quittung wurde an gast@test.local versendet.", await Text(browser, list));
+        Assert.Contains("Die Quittung wurde an gast@test.local versendet.", await browser.Text(list));
         var mail = Assert.Single(await smtp.Mails());
         Assert.Equal("gast@test.local", mail.ToAddresses.Single().Address);
         Assert.StartsWith(ReceiptService.SubjectPrefix + "1", mail.Subject);
 
         // Cancel gives the stock back; a second cancel is refused.
         await Post(browser, list, "Cancel", sausage, club.EventId);
-        Assert.Contains("Bestellung wurde storniert.", await Text(browser, list));
+        Assert.Contains("Bestellung wurde storniert.", await browser.Text(list));
         Assert.Equal(5, await app.Db(db => db.EventArticles.IgnoreQueryFilters().Where(e => e.Id == club.SausageId).Select(e => e.AvailableQuantity).SingleAsync()));
         await Post(browser, list, "Cancel", sausage, club.EventId);
-        Assert.Contains("Bestellung ist bereits storniert.", await Text(browser, list));
+        Assert.Contains("Bestellung ist bereits storniert.", await browser.Text(list));
     }
 
     [Fact]
@@ -143,9 +143,6 @@ public class AdminOrderTests(TestApp app) : IClassFixture<TestApp>
         params (string, string)[] extra) =>
         browser.Submit(list, $"/Admin/Orders/{action}",
             [("id", id.ToString()), ("eventId", eventId.ToString()), ("page", "1"), .. extra]);
-
-    private static async Task<string> Text(HttpClient browser, string url) =>
-        WebUtility.HtmlDecode(await browser.Page(url));
 
     /// <summary>The page's text without tags, with runs of white space as one blank.</summary>
     private static string Flat(string html) =>

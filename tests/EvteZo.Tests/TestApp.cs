@@ -105,13 +105,21 @@ public static class BrowserExtensions
     public static async Task<HttpResponseMessage> Submit(this HttpClient browser, string pageUrl, string action,
         params (string Name, string Value)[] fields)
     {
-        var html = await browser.Page(pageUrl);
-        var token = Token.Match(html);
-        Assert.True(token.Success, $"{pageUrl} has no form token");
         var values = fields.Select(f => new KeyValuePair<string, string>(f.Name, f.Value))
-            .Append(new("__RequestVerificationToken", WebUtility.HtmlDecode(token.Groups[1].Value)));
+            .Append(new("__RequestVerificationToken", await browser.FormToken(pageUrl)));
         return await browser.PostAsync(action, new FormUrlEncodedContent(values));
     }
+
+    /// <summary>The antiforgery token of the form on <paramref name="pageUrl"/>.</summary>
+    public static async Task<string> FormToken(this HttpClient browser, string pageUrl)
+    {
+        var token = Token.Match(await browser.Page(pageUrl));
+        Assert.True(token.Success, $"{pageUrl} has no form token");
+        return WebUtility.HtmlDecode(token.Groups[1].Value);
+    }
+
+    /// <summary>A page's HTML with entities decoded (the views encode umlauts).</summary>
+    public static async Task<string> Text(this HttpClient browser, string url) => WebUtility.HtmlDecode(await browser.Page(url));
 
     public static string Location(this HttpResponseMessage response) =>
         response.Headers.Location?.OriginalString ?? string.Empty;
