@@ -42,6 +42,7 @@ builder.Services.AddIdentity<ApplicationUser, ApplicationRole>(o =>
         o.User.RequireUniqueEmail = true;
         o.Password.RequiredLength = 8;
         o.Lockout.AllowedForNewUsers = true;
+        o.SignIn.RequireConfirmedEmail = true;
     })
     .AddEntityFrameworkStores<ApplicationDbContext>()
     .AddDefaultTokenProviders()

@@ -118,6 +118,9 @@ public class AccountTests(TestApp app) : IClassFixture<TestApp>
         Assert.Equal("/", registered.Location());
         Assert.False(await app.Db(db => db.Tenants.Where(t => t.InfoEmail == email).Select(t => t.IsActive).SingleAsync()));
 
+        var early = await browser.Submit("/Account/Login", "/Account/Login", ("Email", email), ("Password", Seed.Password));
+        Assert.Contains("Anmeldung fehlgeschlagen", await early.Content.ReadAsStringAsync());
+
         var link = Account.Link(await Account.MailAsync(smtp), "/Registration/Confirm");
         Assert.Contains("ungültig", await browser.Page(link + "x"));
         var confirmed = await browser.GetAsync(link);
