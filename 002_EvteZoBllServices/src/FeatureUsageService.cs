@@ -122,11 +122,13 @@ public class FeatureUsageService
     /// </summary>
     private async Task<UsageValue> SplitOrdersAsync(IQueryable<Dal.Entities.Order> orders, int clubBasis)
     {
-        // Count orders without materializing them: the distinct stations an order's positions go
-        // to, through the categories each station prepares
+        // Count orders without materializing them: the distinct stations of the order's own event
+        // that its positions go to, through the categories each station prepares
         var orderStations = _db.OrderItems.IgnoreQueryFilters().AsNoTracking()
             .Join(_db.StationCategories.IgnoreQueryFilters(), i => i.CategoryId, sc => sc.CategoryId,
-                (i, sc) => new { i.OrderId, sc.StationId })
+                (i, sc) => new { i.OrderId, i.Order.EventId, sc.StationId })
+            .Join(_db.Stations.IgnoreQueryFilters(), x => new { Id = x.StationId, x.EventId }, s => new { s.Id, s.EventId },
+                (x, s) => new { x.OrderId, x.StationId })
             .Distinct();
 
         // An order counts only when its positions go to more than one distinct station.

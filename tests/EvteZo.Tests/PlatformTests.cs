@@ -222,8 +222,11 @@ public class PlatformStatisticsTests(TestApp app) : IClassFixture<TestApp>
         var a = await app.ClubAsync();
         var b = await app.ClubAsync();
         var lastYear = DateTime.Today.Year - 1;
-        await app.InTenant(b.TenantId, s => s.GetRequiredService<EventService>()
+        var vorjahr = await app.InTenant(b.TenantId, s => s.GetRequiredService<EventService>()
             .CreateEventAsync("Vorjahr", new DateOnly(lastYear, 1, 10), new DateOnly(lastYear, 1, 11), "EUR"));
+        // The club's other event also has a drinks station; b's drinks order still goes to one station.
+        await app.InTenant(b.TenantId, s => s.GetRequiredService<EventService>().CreateStationAsync(vorjahr.Value!.Id, "Bar", [b.DrinksId]));
+        await app.OrderAsync(b, (b.BeerId, 1));
         await app.OrderAsync(a, (a.BeerId, 2), (a.SausageId, 1));
         var cancelled = await app.OrderAsync(a, (a.BeerId, 1));
         Assert.True((await app.InTenant(a.TenantId, s => s.GetRequiredService<OrderService>().AdminCancelOrderAsync(cancelled))).Succeeded);
@@ -235,8 +238,8 @@ public class PlatformStatisticsTests(TestApp app) : IClassFixture<TestApp>
         Assert.Equal("Vereine mit Anlässen 2 2 2", Row(html, "Vereine mit Anlässen"));
         Assert.Equal("Anlässe 3 2 2", Row(html, "Anlässe"));
         Assert.Equal("Ø Anlässe pro Verein 1.5 1.0 1.0", Row(html, "Ø Anlässe pro Verein"));
-        Assert.EndsWith(" 0.3 0.5 0.5", Row(html, "Ø Gäste pro Anlass"));
-        Assert.Equal("CHF CHF 15.00 2 Anlass/Anlässe · Ø 7.50 CHF 15.00 2 Anlass/Anlässe · Ø 7.50 CHF 15.00 2 Anlass/Anlässe · Ø 7.50",
+        Assert.EndsWith(" 0.7 1.0 1.0", Row(html, "Ø Gäste pro Anlass"));
+        Assert.Equal("CHF CHF 19.50 2 Anlass/Anlässe · Ø 9.75 CHF 19.50 2 Anlass/Anlässe · Ø 9.75 CHF 19.50 2 Anlass/Anlässe · Ø 9.75",
             Row(html, "CHF"));
         Assert.Equal("EUR EUR 0.00 1 Anlass/Anlässe · Ø 0.00 – –", Row(html, "EUR"));
 
@@ -244,8 +247,8 @@ public class PlatformStatisticsTests(TestApp app) : IClassFixture<TestApp>
         Assert.Equal("Mehrtägige Anlässe Bis-Datum nach dem Von-Datum 1 von 3 (33 %) 1 / 2 Verein(e) 0 von 2 (0 %) 0 / 2 Verein(e) 0 von 2 (0 %) 0 / 2 Verein(e)",
             Row(usage, "Mehrtägige Anlässe"));
         Assert.StartsWith("Mit mehreren Stationen 2 von 3 (67 %) 2 / 2 Verein(e) 2 von 2 (100 %)", Row(usage, "Mit mehreren Stationen"));
-        Assert.StartsWith("Über mehrere Stationen werden je Station ausgeliefert 1 von 1 (100 %) 1 / 2 Verein(e)", Row(usage, "Über mehrere Stationen"));
-        Assert.StartsWith("Storniert Anteil an allen Bestellungen 1 von 2 (50 %) 1 / 2 Verein(e)", Row(usage, "Storniert"));
+        Assert.StartsWith("Über mehrere Stationen werden je Station ausgeliefert 1 von 2 (50 %) 1 / 2 Verein(e)", Row(usage, "Über mehrere Stationen"));
+        Assert.StartsWith("Storniert Anteil an allen Bestellungen 1 von 3 (33 %) 1 / 2 Verein(e)", Row(usage, "Storniert"));
         Assert.StartsWith("Quittungen per E-Mail versendet vom Gast oder aus der Bestellliste 0 0 Verein(e)", Row(usage, "Quittungen per E-Mail versendet"));
     }
 }
