@@ -219,7 +219,7 @@ public class BoardService
                 .Include(o => o.Items)
                 .FirstOrDefaultAsync(o => o.Id == orderId);
 
-            // Picked and cancelled orders are not advanced.
+            // Delivered and cancelled orders are not advanced.
             if (order == null || order.Status is OrderStatus.Delivered or OrderStatus.Cancelled)
                 return;
 
@@ -245,7 +245,7 @@ public class BoardService
 
             RecomputeOrderStatus(order);
 
-            // This must run after RecomputeOrderStatus, which skips Picked orders. Setting Picked
+            // This must run after RecomputeOrderStatus, which skips Delivered orders. Setting Delivered
             // first would stop the order from ever getting its derived status.
             if (deliveredHere && order.Items.All(i => i.IsDelivered))
                 order.Status = OrderStatus.Delivered;
@@ -289,8 +289,8 @@ public class BoardService
                     .Where(i => !i.IsDelivered
                         && (includeUnprepared || i.Status == OrderItemStatus.Ready)))
                 {
-                    // With includeUnprepared, items still Open or InProgress jump straight to
-                    // Finished as they are delivered.
+                    // With includeUnprepared, items still New or InPreparation jump straight to
+                    // Ready as they are delivered.
                     item.Status = OrderItemStatus.Ready;
                     item.IsDelivered = true;
                     item.DeliveredAt = DateTime.UtcNow;
@@ -369,7 +369,7 @@ public class BoardService
             if (order == null || order.Status == OrderStatus.Cancelled)
                 return;
 
-            // A picked order can only be reverted when the event has no delivery tracking, since
+            // A delivered order can only be reverted when the event has no delivery tracking, since
             // delivery was then set automatically by AdvanceAsync.
             if (order.Status == OrderStatus.Delivered && !undoDelivered)
                 return;
@@ -404,8 +404,8 @@ public class BoardService
                 }
             }
 
-            // Picked is lowered to Confirmed first because RecomputeOrderStatus leaves Picked
-            // untouched. The recompute below then replaces Confirmed with the status derived from
+            // Delivered is lowered to InProgress first because RecomputeOrderStatus leaves Delivered
+            // untouched. The recompute below then replaces InProgress with the status derived from
             // the items.
             if (order.Status == OrderStatus.Delivered)
                 order.Status = OrderStatus.InProgress;
@@ -712,8 +712,8 @@ public class BoardService
         _db.Entry(order).Property(o => o.Status).IsModified = true;
     }
 
-    // Derives the order's status from its items: all finished → Finished,
-    // any started → Confirmed, otherwise Pending. Picked and Cancelled
+    // Derives the order's status from its items: all ready → Ready,
+    // any started → InProgress, otherwise New. Delivered and Cancelled
     // orders are left unchanged.
     private static void RecomputeOrderStatus(Order order)
     {
@@ -721,7 +721,7 @@ public class BoardService
             return;
 
         var items = order.Items.ToList();
-        // All returns true for an empty collection, so an order without items counts as Finished.
+        // All returns true for an empty collection, so an order without items counts as Ready.
         if (items.All(i => i.Status == OrderItemStatus.Ready))
             order.Status = OrderStatus.Ready;
         else if (items.Any(i => i.Status != OrderItemStatus.New))

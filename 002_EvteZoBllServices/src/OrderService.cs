@@ -391,7 +391,7 @@ public class OrderService
                 AdultsOnly = ea.Article.AdultsOnly,
                 Quantity = qty,
                 UnitPrice = ea.Price,
-                // Events without station tracking: the order is born Delivered.
+                // Events without station tracking: the item is born Ready and delivered.
                 Status = ev.SkipStationTracking ? OrderItemStatus.Ready : OrderItemStatus.New,
                 IsDelivered = ev.SkipStationTracking,
                 DeliveredAt = ev.SkipStationTracking ? DateTime.UtcNow : null

@@ -133,7 +133,7 @@ await using (var scope = app.Services.CreateAsyncScope())
             UserName = adminEmail,
             Email = adminEmail,
             EmailConfirmed = true,
-            DisplayName = config["PlatformAdmin:DisplayName"] ?? "Plattform-Admin",
+            DisplayName = "Plattform-Admin",
         };
         var created = await users.CreateAsync(admin, adminPassword);
         if (!created.Succeeded)

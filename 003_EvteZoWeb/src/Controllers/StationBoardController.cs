@@ -71,7 +71,7 @@ public class StationBoardController : Controller
     }
 
     /// <summary>
-    /// Stationsaktion Workflow-Schritt: Annehmen (Pending, Personal/Ausgabe)
+    /// Stationsaktion Workflow-Schritt: Annehmen (New, Personal/Ausgabe)
     /// oder Fertig (InProgress erreicht, Essensausgabe). Tenant + Event
     /// serverseitig autorisiert; Scan-Passkey untergeordnet (7.8).
     /// </summary>

@@ -67,7 +67,7 @@ public class BoardController : CrewBaseController
         if (!await _board.OrderInStationEventAsync(orderId, id))
             return NotFound();
 
-        // Accept moves the order to InProgress and Complete moves it to Prepared. The acting user
+        // Accept moves the order to InProgress and Complete moves it to Ready. The acting user
         // name is passed along and may be null.
         await _board.AdvanceAsync(id, orderId, OrderItemStatus.InPreparation, User.Identity?.Name);
         // Empty 200; the board's script reloads the cards itself.
