@@ -112,6 +112,7 @@ public class BoardService
             var after = printedUpTo.Value;
             var backlog = await GetUnprintedAsync(station, categoryIds, after, PrintBacklogLimit);
             var backlogIds = backlog.Select(o => o.Id).ToHashSet();
+            open.RemoveAll(o => backlogIds.Contains(o.Id));
 
             // Bereits gedruckte, kürzlich abgegebene Bestellungen plus der
             // ungedruckte Rückstand, höchste Nummer zuerst.
@@ -553,8 +554,8 @@ public class BoardService
                 return;
 
             // Every item is delivered regardless of its preparation status. Item Status itself is
-            // left as it was.
-            foreach (var item in order.Items)
+            // left as it was, and items delivered before keep their time.
+            foreach (var item in order.Items.Where(i => !i.IsDelivered))
             {
                 item.IsDelivered = true;
                 item.DeliveredAt = DateTime.UtcNow;
