@@ -200,7 +200,7 @@ public class AdminMasterdataTests(TestApp app) : IClassFixture<TestApp>
     public async Task Own_smtp_server_keeps_its_encrypted_password_and_sends_the_test_mail()
     {
         using var server = await app.SystemSmtpAsync();
-        var club = await app.ClubAsync();
+        var club = await app.ClubAsync("Musik & Co " + Guid.NewGuid().ToString("N")[..8]);
         var browser = await app.SignedIn(club.AdminEmail, Seed.Password);
         var page = await browser.Text("/Admin/Settings/Smtp");
         Assert.Contains("name=\"Host\"", page);
@@ -228,6 +228,7 @@ public class AdminMasterdataTests(TestApp app) : IClassFixture<TestApp>
         Assert.Contains("Test-E-Mail an pruefer@test.local wurde versendet", await browser.Text("/Admin/Settings/Smtp"));
         var mail = Assert.Single(await server.Mails());
         Assert.Equal("verein@test.local", mail.FromAddress.Address);
+        Assert.Contains("<strong>Musik &amp; Co ", mail.MessageParts[0].BodyData);
     }
 
     [Fact]

@@ -165,9 +165,6 @@ public class GuestOrderTests(TestApp app) : IClassFixture<TestApp>
     {
         using var smtp = await app.SystemSmtpAsync();
         var club = await app.ClubAsync();
-        // A club made by the platform admin sends through its own server until it opts into the system one.
-        await Act(club, s => s.GetRequiredService<TenantService>()
-            .UpdateSmtpAsync(club.TenantId, true, null, 0, null, null, null, null, false));
         var (browser, menuUrl) = await GuestAsync(club);
         var orderId = StatusOrderId(await browser.Submit(menuUrl, OrderAction(club, menuUrl), ($"qty_{club.BeerId}", "2")));
         var statusUrl = StatusUrl(orderId, menuUrl);
@@ -179,6 +176,12 @@ public class GuestOrderTests(TestApp app) : IClassFixture<TestApp>
         Assert.Empty(smtp.ReceivedEmail);
 
         await Act(club, s => s.GetRequiredService<BoardService>().MarkPaidAsync(orderId, club.TwintId));
+        // A club made by the platform admin has no mail server until it opts into the system one.
+        await browser.Submit(statusUrl, receiptUrl, ("recipient", "gast@test.local"));
+        Assert.Contains("Die Quittung konnte nicht versendet werden", WebUtility.HtmlDecode(await browser.Page(statusUrl)));
+        Assert.Empty(smtp.ReceivedEmail);
+        await Act(club, s => s.GetRequiredService<TenantService>()
+            .UpdateSmtpAsync(club.TenantId, true, null, 0, null, null, null, null, false));
         var sent = await browser.Submit(statusUrl, receiptUrl, ("recipient", " gast@test.local "));
         Assert.Equal(statusUrl, sent.Location());
         Assert.Contains("Die Quittung wurde an gast@test.local versendet.", await browser.Page(statusUrl));
@@ -186,8 +189,10 @@ public class GuestOrderTests(TestApp app) : IClassFixture<TestApp>
         var mail = Assert.Single(await smtp.Mails());
         Assert.Contains("Quittung Bestellung #1", mail.Subject);
         Assert.Equal("gast@test.local", mail.ToAddresses.Single().Address);
-        var log = await app.Db(db => db.MailLogs.SingleAsync(l => l.ToAddress == "gast@test.local" && l.TenantId == club.TenantId));
-        Assert.Equal(MailStatus.Sent, log.Status);
+        var logs = await app.Db(db => db.MailLogs.Where(l => l.ToAddress == "gast@test.local" && l.TenantId == club.TenantId)
+            .OrderBy(l => l.CreatedAt).ToListAsync());
+        Assert.Equal([MailStatus.Failed, MailStatus.Sent], logs.Select(l => l.Status));
+        var log = logs[1];
         Assert.Contains("TWINT", log.Body);
     }
 

@@ -25,11 +25,14 @@ public class StartAndLoginTests(TestApp app) : IClassFixture<TestApp>
     [Fact]
     public async Task Wrong_password_is_refused()
     {
+        using var smtp = await app.SystemSmtpAsync();
         var browser = app.Browser();
         var response = await browser.Submit("/Account/Login", "/Account/Login",
             ("Email", TestApp.AdminEmail), ("Password", "falsch-falsch"));
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        Assert.Contains("Anmeldung fehlgeschlagen", await response.Content.ReadAsStringAsync());
+        var html = await response.Content.ReadAsStringAsync();
+        Assert.Contains("Anmeldung fehlgeschlagen", html);
+        Assert.Contains("/Account/ForgotPassword", html);
         Assert.Equal(HttpStatusCode.Redirect, (await browser.GetAsync("/Platform/Home")).StatusCode);
     }
 

@@ -42,6 +42,7 @@ public class AccountController : Controller
     [HttpPost]
     public async Task<IActionResult> Login(LoginViewModel model)
     {
+        ViewBag.PasswordResetEnabled = _systemSmtp.IsConfigured;
         if (!ModelState.IsValid)
             return View(model);
 

@@ -60,6 +60,7 @@ public class AccountController : Controller
     [HttpPost, AllowAnonymous, ValidateAntiForgeryToken, EnableRateLimiting("login")]
     public async Task<IActionResult> Login(LoginViewModel model)
     {
+        ViewBag.PasswordResetEnabled = _systemSmtp.IsConfigured;
         if (!ModelState.IsValid) return View(model);
 
         var result = await _signInManager.PasswordSignInAsync(

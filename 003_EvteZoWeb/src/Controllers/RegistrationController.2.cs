@@ -74,7 +74,7 @@ public class RegistrationController : Controller {
         var send = await _emailSender.SendWithResultAsync(
             model.InfoEmail,
             "Vereinsregistrierung bestätigen",
-            $"<p>Willkommen! Bestätigen Sie die Registrierung für <strong>{model.Name}</strong> " +
+            $"<p>Willkommen! Bestätigen Sie die Registrierung für <strong>{System.Net.WebUtility.HtmlEncode(model.Name)}</strong> " +
             $"und richten Sie den Vereins Administrator ein:</p>" +
             $"<p><a href=\"{link}\">Registrierung bestätigen</a></p>");
 

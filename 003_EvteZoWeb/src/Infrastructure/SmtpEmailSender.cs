@@ -78,7 +78,7 @@ public class SmtpEmailSender(
         if (smtp is null)
         {
             logger.LogWarning("No SMTP configured — e-mail to {To} not sent. Subject: {Subject}\n{Body}", to, subject, htmlBody);
-            return;
+            throw new InvalidOperationException("Kein E-Mail-Server eingerichtet.");
         }
 
         var message = new MimeMessage();

@@ -195,7 +195,7 @@ public class SettingsController : AdminBaseController
             // The club name is placed into the HTML body as stored, without encoding.
             var result = await _emailSender.SendWithResultAsync(recipient.Trim(),
                 "Test-E-Mail – " + tenant.Name,
-                $"<p>Dies ist eine Test-E-Mail von <strong>{tenant.Name}</strong> (Bestell-Bar).</p>" +
+                $"<p>Dies ist eine Test-E-Mail von <strong>{System.Net.WebUtility.HtmlEncode(tenant.Name)}</strong> (Bestell-Bar).</p>" +
                 $"<p>Wenn Sie diese Nachricht erhalten, funktioniert der E-Mail-Server.</p>");
             // The recipient is trimmed for both the send and the message so they match what was
             // validated.

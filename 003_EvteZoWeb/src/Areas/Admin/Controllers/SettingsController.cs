@@ -204,7 +204,7 @@ namespace EvteZo.Web.Areas.Admin.Controllers
             {
                 var mailResult = await _emailSender.SendWithResultAsync(
                     recipient.Trim(), "Test-E-Mail – " + tenant.Name,
-                    "<p>Dies ist eine Test-E-Mail von <strong>" + tenant.Name + "</strong> (Bestell-Bar).</p>" +
+                    "<p>Dies ist eine Test-E-Mail von <strong>" + System.Net.WebUtility.HtmlEncode(tenant.Name) + "</strong> (Bestell-Bar).</p>" +
                     "<p>Wenn Sie diese Nachricht erhalten, funktioniert der E-Mail-Server.</p>");
                 this.Report(mailResult, "Test-E-Mail an " + recipient.Trim() + " wurde versendet.",
                     "Test-E-Mail fehlgeschlagen: ");
