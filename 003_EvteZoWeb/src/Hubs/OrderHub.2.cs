@@ -31,7 +31,7 @@ public class OrderHub : Hub
         // The platform admin may watch any event and a club admin the events of the own club;
         // everyone else needs a token scoped to "delivery" for this exact event id. A malformed id
         // or failed check returns silently, so the connection just never receives group messages.
-        if (IsAdmin(await _board.ResolveEventTenantAsync(id)) || QrTokenHelper.ValidateScoped(token, "delivery", id, Secret))
+        if (QrTokenHelper.ValidateScoped(token, "delivery", id, Secret) || IsAdmin(await _board.ResolveEventTenantAsync(id)))
             await Groups.AddToGroupAsync(Context.ConnectionId, EventGroup(id));
     }
 
@@ -43,7 +43,7 @@ public class OrderHub : Hub
             return;
         // The station token is scoped to the station id, not the event, so the event must be
         // looked up afterwards. If the station resolves to no event, nothing is joined.
-        if (!IsAdmin(await _board.ResolveStationTenantAsync(id)) && !QrTokenHelper.ValidateScoped(token, "station", id, Secret))
+        if (!QrTokenHelper.ValidateScoped(token, "station", id, Secret) && !IsAdmin(await _board.ResolveStationTenantAsync(id)))
             return;
 
         if (await _board.ResolveStationEventAsync(id) is { } eventId)

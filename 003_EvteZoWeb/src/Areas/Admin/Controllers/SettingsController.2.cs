@@ -192,7 +192,7 @@ public class SettingsController : AdminBaseController
         }
         else
         {
-            // The club name is placed into the HTML body as stored, without encoding.
+            // The club name is HTML-encoded in the body; the subject takes it as stored.
             var result = await _emailSender.SendWithResultAsync(recipient.Trim(),
                 "Test-E-Mail – " + tenant.Name,
                 $"<p>Dies ist eine Test-E-Mail von <strong>{System.Net.WebUtility.HtmlEncode(tenant.Name)}</strong> (Bestell-Bar).</p>" +
