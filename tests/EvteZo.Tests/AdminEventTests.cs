@@ -192,8 +192,7 @@ public class AdminEventTests(TestApp app) : IClassFixture<TestApp>
     {
         using var smtp = await app.SystemSmtpAsync();
         var club = await app.ClubAsync();
-        await app.InTenant(club.TenantId, s => s.GetRequiredService<TenantService>()
-            .UpdateSmtpAsync(club.TenantId, true, null, 0, null, null, null, null, false));
+        await app.UseSystemSmtpAsync(club);
         var browser = await app.SignedIn(club.AdminEmail, Seed.Password);
 
         var create = await browser.Submit($"/Admin/Stations/Create?eventId={club.EventId}", $"/Admin/Stations/Create?eventId={club.EventId}",

@@ -16,8 +16,7 @@ public class AdminOrderTests(TestApp app) : IClassFixture<TestApp>
     {
         using var smtp = await app.SystemSmtpAsync();
         var club = await app.ClubAsync();
-        await app.InTenant(club.TenantId, s => s.GetRequiredService<TenantService>()
-            .UpdateSmtpAsync(club.TenantId, true, null, 0, null, null, null, null, false));
+        await app.UseSystemSmtpAsync(club);
         var beer = await app.OrderAsync(club, (club.BeerId, 2));
         var sausage = await app.OrderAsync(club, (club.SausageId, 3));
         var browser = await app.SignedIn(club.AdminEmail, club.AdminPassword);

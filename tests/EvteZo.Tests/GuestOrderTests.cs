@@ -180,8 +180,7 @@ public class GuestOrderTests(TestApp app) : IClassFixture<TestApp>
         await browser.Submit(statusUrl, receiptUrl, ("recipient", "gast@test.local"));
         Assert.Contains("Die Quittung konnte nicht versendet werden", WebUtility.HtmlDecode(await browser.Page(statusUrl)));
         Assert.Empty(smtp.ReceivedEmail);
-        await Act(club, s => s.GetRequiredService<TenantService>()
-            .UpdateSmtpAsync(club.TenantId, true, null, 0, null, null, null, null, false));
+        await app.UseSystemSmtpAsync(club);
         var sent = await browser.Submit(statusUrl, receiptUrl, ("recipient", " gast@test.local "));
         Assert.Equal(statusUrl, sent.Location());
         Assert.Contains("Die Quittung wurde an gast@test.local versendet.", await browser.Page(statusUrl));

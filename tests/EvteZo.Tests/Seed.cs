@@ -103,4 +103,9 @@ public static class Seed
             .UpdateAsync("127.0.0.1", port, null, null, "noreply@test.local", "Bestell-Bar", false));
         return server;
     }
+
+    /// <summary>Lets the club send through the system SMTP, as its admin does under Einstellungen → E-Mail Server.</summary>
+    public static Task UseSystemSmtpAsync(this TestApp app, Club club) =>
+        app.InTenant(club.TenantId, s => s.GetRequiredService<TenantService>()
+            .UpdateSmtpAsync(club.TenantId, true, null, 0, null, null, null, null, false));
 }
