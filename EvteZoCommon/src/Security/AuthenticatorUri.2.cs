@@ -65,18 +65,18 @@ public static class AuthenticatorUri
             return string.Empty;
         }
 
-        var digits = new StringBuilder(code.Length);
+        var result = new StringBuilder(code.Length);
         foreach (char c in code)
         {
             // Only whitespace is removed; other characters such as dashes stay, so the caller
             // still has to check that only digits remain.
             if (!char.IsWhiteSpace(c))
             {
-                digits.Append(c);
+                result.Append(c);
             }
         }
 
-        return digits.ToString();
+        return result.ToString();
     }
 
     /// <summary>
