@@ -11,7 +11,7 @@ namespace EvteZo.Bll.Services;
 /// </summary>
 public class SystemSmtpProvider
 {
-    private readonly ApplicationDbContext __db;
+    private readonly ApplicationDbContext _db;
 
     /// <summary>
     /// Cached per instance after the first query; later changes to the settings are not seen by the
@@ -19,14 +19,14 @@ public class SystemSmtpProvider
     /// </summary>
     private bool? _configured;
 
-    public SystemSmtpProvider(ApplicationDbContext _db)
+    public SystemSmtpProvider(ApplicationDbContext db)
     {
-        __db = _db;
+        _db = db;
     }
 
     /// <summary>Vollständig konfiguriert (Host, Port, FromEmail)? Für Systemmails (z. B. Registrierung).</summary>
     public bool IsConfigured =>
-        _configured ??= __db.SystemSmtpSettings.AsNoTracking()
+        _configured ??= _db.SystemSmtpSettings.AsNoTracking()
             .Any(s => s.Host != null && s.Host != string.Empty
                    && s.FromEmail != null && s.FromEmail != string.Empty
                    && s.Port > 0);
