@@ -16,9 +16,9 @@ public class BoardService
     /// RecentlyPrintedCount applies when it is off. PrintBacklogLimit caps the unprinted backlog
     /// per request.
     /// </summary>
-    public const Int32 RecentlyFinishedCount = 3;
-    public const Int32 RecentlyPrintedCount = 20;
-    public const Int32 PrintBacklogLimit = 100;
+    public const int RecentlyFinishedCount = 3;
+    public const int RecentlyPrintedCount = 20;
+    public const int PrintBacklogLimit = 100;
 
     public BoardService(ApplicationDbContext db, IOrderNotifier notifier, PaymentMethodService payments)
     {
@@ -50,17 +50,17 @@ public class BoardService
             .FirstOrDefaultAsync(s => s.Id == stationId);
 
     // Pre-check without TenantId query filter.
-    public async Task<Boolean> OrderInEventAsync(Guid orderId, Guid eventId) =>
+    public async Task<bool> OrderInEventAsync(Guid orderId, Guid eventId) =>
         await _db.Orders.IgnoreQueryFilters().AsNoTracking()
             .AnyAsync(o => o.Id == orderId && o.EventId == eventId);
 
     // Query-filtered variant of OrderInEventAsync: true only if the order
     // belongs to the given event and passes the query filters.
-    public async Task<Boolean> OrderInOwnEventAsync(Guid orderId, Guid eventId) =>
+    public async Task<bool> OrderInOwnEventAsync(Guid orderId, Guid eventId) =>
         await _db.Orders.AsNoTracking()
             .AnyAsync(o => o.Id == orderId && o.EventId == eventId);
 
-    public async Task<Boolean> OrderInStationEventAsync(Guid orderId, Guid stationId)
+    public async Task<bool> OrderInStationEventAsync(Guid orderId, Guid stationId)
     {
         // The cast to Guid? lets a missing station come back as null, which is caught by HasValue
         // below.
@@ -76,7 +76,7 @@ public class BoardService
     // Bestellungen mit noch offenen Positionen im Aufgabenbereich der Station.
     // Ohne Abgabeverfolgung kommen kurz zuvor abgegebene Bestellungen hinzu,
     // im Druckbetrieb zusätzlich der noch ungedruckte Rückstand.
-    public async Task<List<Order>> GetBoardOrdersAsync(Station station, Int32? printedUpTo = null)
+    public async Task<List<Order>> GetBoardOrdersAsync(Station station, int? printedUpTo = null)
     {
         // A station without categories matches no items, so its board is empty.
         var categoryIds = station.Categories.Select(c => c.CategoryId).ToList();
@@ -132,8 +132,8 @@ public class BoardService
     private async Task<List<Order>> GetUnprintedAsync(
         Station station,
         List<Guid> categoryIds,
-        Int32 after,
-        Int32 take) =>
+        int after,
+        int take) =>
         await _db.Orders.AsNoTracking()
             .Where(o => o.EventId == station.EventId
                      && o.OrderNumber > after
@@ -150,7 +150,7 @@ public class BoardService
     private async Task<List<Order>> GetRecentlyFinishedAsync(
         Station station,
         List<Guid> categoryIds,
-        Int32 take)
+        int take)
     {
         var items = _db.OrderItems.AsNoTracking()
             .Where(i => i.Order.EventId == station.EventId
@@ -192,7 +192,7 @@ public class BoardService
     // Stellt die Positionen dieser Station auf `target`. Lesen, Ändern und
     // Speichern laufen gemeinsam in ConcurrencyRetry und werden bei einem
     // Konflikt wiederholt.
-    public async Task AdvanceAsync(Guid stationId, Guid orderId, OrderItemStatus target, String memberName)
+    public async Task AdvanceAsync(Guid stationId, Guid orderId, OrderItemStatus target, string memberName)
     {
         Order? saved = null;
         var touched = new List<Guid>();
@@ -267,7 +267,7 @@ public class BoardService
     // Stellt alle noch nicht abgegebenen, fertigen Positionen der
     // Veranstaltung auf abgegeben; mit includeUnprepared auch die noch nicht
     // fertigen. Vollständig abgegebene Bestellungen gelten als abgeholt.
-    public async Task SettleOpenDeliveriesAsync(Guid eventId, Boolean includeUnprepared = false)
+    public async Task SettleOpenDeliveriesAsync(Guid eventId, bool includeUnprepared = false)
     {
         List<Order> changed = new();
 
@@ -482,7 +482,7 @@ public class BoardService
                 result.Add(new DeliveryUnit(
                     order.Id,
                     order.OrderNumber,
-                    order.Table?.Label ?? String.Empty,
+                    order.Table?.Label ?? string.Empty,
                     order.CustomerName,
                     station.Id,
                     station.Name,
@@ -509,7 +509,7 @@ public class BoardService
             .Where(o => o.EventId == eventId && !o.IsPaid && o.Status != OrderStatus.Cancelled)
             .ToListAsync())
             .GroupBy(o => o.TableId)
-            .OrderBy(g => g.First().Table?.Label ?? String.Empty, StringComparer.OrdinalIgnoreCase)
+            .OrderBy(g => g.First().Table?.Label ?? string.Empty, StringComparer.OrdinalIgnoreCase)
             .SelectMany(g => g.OrderBy(o => o.OrderNumber))
             .ToList();
 
