@@ -387,15 +387,15 @@ public class BoardService
                 return;
 
             // Ein Schritt zurück: fertig → in Arbeit, in Arbeit → offen.
-            OrderItemStatus? up = items.All(i => i.Status == OrderItemStatus.Ready) ? OrderItemStatus.InPreparation
+            OrderItemStatus? previous = items.All(i => i.Status == OrderItemStatus.Ready) ? OrderItemStatus.InPreparation
                 : items.Any(i => i.Status == OrderItemStatus.InPreparation) ? OrderItemStatus.New
                 : null;
-            if (up is not { } up2) return; // kein Rückgang möglich
+            if (previous is not { } target) return; // kein Rückgang möglich
 
             foreach (var item in items)
             {
-                item.Status = up2;
-                if (up2 == OrderItemStatus.New)
+                item.Status = target;
+                if (target == OrderItemStatus.New)
                     item.PreparedBy = null;
 
                 if (undoDelivered)
@@ -477,7 +477,7 @@ public class BoardService
                     i.ArticleName, i.AdultsOnly, i.Quantity, i.LineTotal)).ToList();
                 // True whenever the order also has items outside this station's categories,
                 // whatever their status.
-                var unfinishedJourney = order.Items.Any(i => !catIds.Contains(i.CategoryId));
+                var hasOtherParts = order.Items.Any(i => !catIds.Contains(i.CategoryId));
 
                 result.Add(new DeliveryUnit(
                     order.Id,
@@ -491,7 +491,7 @@ public class BoardService
                     order.IsPaid,
                     order.PaymentMethod?.Name,
                     order.TotalAmount,
-                    unfinishedJourney));
+                    hasOtherParts));
             }
         }
 
