@@ -173,9 +173,9 @@ public class BoardService
         var result = new List<DeliveryUnit>();
         foreach (var o in orders)
         {
-            foreach (var x in stations)
+            foreach (var station in stations)
             {
-                var catIds = x.Categories.Select(c => c.CategoryId).ToHashSet();
+                var catIds = station.Categories.Select(c => c.CategoryId).ToHashSet();
                 var rows = o.Items.Where(i => catIds.Contains(i.CategoryId)).ToList();
                 // Stations with no rows in this order produce no unit.
                 if (rows.Count == 0) continue;
@@ -187,7 +187,7 @@ public class BoardService
                 // even if those rows are already delivered.
                 var partial = o.Items.Any(i => !catIds.Contains(i.CategoryId));
                 result.Add(new DeliveryUnit(o.Id, o.OrderNumber, o.Table?.Label ?? string.Empty, o.CustomerName,
-                    x.Id, x.Name, lines, rows.Sum(i => i.LineTotal), o.IsPaid,
+                    station.Id, station.Name, lines, rows.Sum(i => i.LineTotal), o.IsPaid,
                     o.PaymentMethod?.Name, o.TotalAmount, partial));
             }
         }
