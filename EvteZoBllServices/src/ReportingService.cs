@@ -16,7 +16,7 @@ public class ReportingService
         _db = db;
     }
 
-    // ---------- BON-10: Artikel-Statistik (Verkäufe je Artikel) ----------
+    // ---------- Artikel-Statistik (Verkäufe je Artikel) ----------
     public async Task<EventReport?> GetEventReportAsync(Guid eventId)
     {
         var ev = await _db.Events.AsNoTracking().FirstOrDefaultAsync(e => e.Id == eventId);
@@ -73,7 +73,7 @@ public class ReportingService
         };
     }
 
-    // ---------- BON-208: Tagesbilanz je Zahlungsart ----------
+    // ---------- Tagesbilanz je Zahlungsart ----------
     //
     // Umsatz bezahlter, nicht stornierter Bons je Zahlungsart.
     // Bons ohne Zahlungsart landen unter 'Ohne Angabe'.
@@ -102,7 +102,7 @@ public class ReportingService
             .ToList();
     }
 
-    // ---------- BON-25: Event-Dashboard KPIs ----------
+    // ---------- Event-Dashboard KPIs ----------
     public async Task<EventDashboard?> GetDashboardAsync(Guid eventId)
     {
         var ev = await _db.Events.AsNoTracking().FirstOrDefaultAsync(e => e.Id == eventId);
