@@ -186,7 +186,7 @@ public class ReportingService
             var catIds = s.Categories.Select(c => c.CategoryId).ToHashSet();
             // A station with no open orders has no entry here, so the default tuple is used and
             // all three counts are 0.
-            bucketsByStation.TryGetValue(s.Id, out var ab);
+            bucketsByStation.TryGetValue(s.Id, out var buckets);
             // Paid and unpaid amounts come from the same per-category grouping. A category
             // assigned to two stations adds its revenue to both.
             var stationRevenue = revByCat
@@ -197,9 +197,9 @@ public class ReportingService
                 .Sum(x => x.Amount);
             return new StationKpi(
                 s.Name,
-                ab.NewOpen,
-                ab.InProgress,
-                ab.Ready,
+                buckets.NewOpen,
+                buckets.InProgress,
+                buckets.Ready,
                 stationRevenue,
                 stationOpenRevenue);
         }).ToList();
