@@ -38,14 +38,14 @@ public class EventService
     /// </summary>
     public async Task<(bool Enabled, bool StationEnabled)> GetTrackedStepsAsync(Guid id)
     {
-        var enabled = await _db.Events.AsNoTracking()
+        var flags = await _db.Events.AsNoTracking()
             .Where(e => e.Id == id)
             .Select(e => new { e.SkipDeliveryTracking, e.SkipStationTracking })
             .FirstOrDefaultAsync();
         // A missing event is treated as tracking-on.
-        return enabled is null
+        return flags is null
             ? (Enabled: true, StationEnabled: true)
-            : (!enabled.SkipDeliveryTracking, !enabled.SkipStationTracking);
+            : (!flags.SkipDeliveryTracking, !flags.SkipStationTracking);
     }
 
     /// <summary>
@@ -217,7 +217,7 @@ public class EventService
         foreach (var s in await _db.Stations.Include(s => s.Categories).Where(s => s.EventId == eventId).ToListAsync())
         {
             var dup = new Station { EventId = copy.Id, Name = s.Name };
-            foreach (var kv in s.Categories) dup.Categories.Add(new StationCategory { CategoryId = kv.CategoryId });
+            foreach (var sc in s.Categories) dup.Categories.Add(new StationCategory { CategoryId = sc.CategoryId });
             _db.Stations.Add(dup);
         }
         await _db.SaveChangesAsync();
