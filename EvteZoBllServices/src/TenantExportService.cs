@@ -42,14 +42,14 @@ public class TenantExportService
             "Logo vorhanden", "Logo auf der Gäste-Seite anzeigen",
             "Logo auf der Menükarte anzeigen", "Logo auf der E-Mail Quittung anzeigen",
             "Erstellt (UTC)");
-        sheetTenant.Cell(2, 1).SetValue((XLCellValue)tenant.Name);
-        sheetTenant.Cell(2, 2).SetValue((XLCellValue)tenant.InfoEmail);
-        sheetTenant.Cell(2, 3).SetValue((XLCellValue)tenant.Currency);
-        sheetTenant.Cell(2, 4).SetValue((XLCellValue)JaNein(tenant.HasLogo));
-        sheetTenant.Cell(2, 5).SetValue((XLCellValue)JaNein(tenant.ShowLogoOnVisitor));
-        sheetTenant.Cell(2, 6).SetValue((XLCellValue)JaNein(tenant.ShowLogoOnMenu));
-        sheetTenant.Cell(2, 7).SetValue((XLCellValue)JaNein(tenant.ShowLogoOnReceipt));
-        sheetTenant.Cell(2, 8).SetValue((XLCellValue)tenant.CreatedAt);
+        sheetTenant.Cell(2, 1).SetValue(tenant.Name);
+        sheetTenant.Cell(2, 2).SetValue(tenant.InfoEmail);
+        sheetTenant.Cell(2, 3).SetValue(tenant.Currency);
+        sheetTenant.Cell(2, 4).SetValue(JaNein(tenant.HasLogo));
+        sheetTenant.Cell(2, 5).SetValue(JaNein(tenant.ShowLogoOnVisitor));
+        sheetTenant.Cell(2, 6).SetValue(JaNein(tenant.ShowLogoOnMenu));
+        sheetTenant.Cell(2, 7).SetValue(JaNein(tenant.ShowLogoOnReceipt));
+        sheetTenant.Cell(2, 8).SetValue(tenant.CreatedAt);
         Finish(sheetTenant);
 
         // Blatt "Benutzer" - nur Name, E-Mail und E-Mail-Bestaetigt - nie
@@ -67,10 +67,10 @@ public class TenantExportService
         int row = 2;
         foreach (var u in users)
         {
-            sheetUsers.Cell(row, 1).SetValue((XLCellValue)u.DisplayName);
+            sheetUsers.Cell(row, 1).SetValue(u.DisplayName);
             // Email is nullable on the Identity user, so null is written as empty text.
-            sheetUsers.Cell(row, 2).SetValue((XLCellValue)(u.Email ?? string.Empty));
-            sheetUsers.Cell(row, 3).SetValue((XLCellValue)JaNein(u.EmailConfirmed));
+            sheetUsers.Cell(row, 2).SetValue(u.Email ?? string.Empty);
+            sheetUsers.Cell(row, 3).SetValue(JaNein(u.EmailConfirmed));
             row++;
         }
         Finish(sheetUsers);
@@ -84,9 +84,9 @@ public class TenantExportService
         row = 2;
         foreach (var c in categories)
         {
-            sheetCategories.Cell(row, 1).SetValue((XLCellValue)c.Name);
-            sheetCategories.Cell(row, 2).SetValue((XLCellValue)c.SortOrder);
-            sheetCategories.Cell(row, 3).SetValue((XLCellValue)AktivText(c.IsActive));
+            sheetCategories.Cell(row, 1).SetValue(c.Name);
+            sheetCategories.Cell(row, 2).SetValue(c.SortOrder);
+            sheetCategories.Cell(row, 3).SetValue(AktivText(c.IsActive));
             row++;
         }
         Finish(sheetCategories);
@@ -112,11 +112,11 @@ public class TenantExportService
         row = 2;
         foreach (var a in articles)
         {
-            sheetArticles.Cell(row, 1).SetValue((XLCellValue)
+            sheetArticles.Cell(row, 1).SetValue(
                 categoryNames.GetValueOrDefault(a.CategoryId, string.Empty));
-            sheetArticles.Cell(row, 2).SetValue((XLCellValue)a.Name);
-            sheetArticles.Cell(row, 3).SetValue((XLCellValue)(a.Description ?? string.Empty));
-            sheetArticles.Cell(row, 4).SetValue((XLCellValue)AktivText(a.IsActive));
+            sheetArticles.Cell(row, 2).SetValue(a.Name);
+            sheetArticles.Cell(row, 3).SetValue(a.Description ?? string.Empty);
+            sheetArticles.Cell(row, 4).SetValue(AktivText(a.IsActive));
             row++;
         }
         Finish(sheetArticles);
@@ -136,15 +136,15 @@ public class TenantExportService
         row = 2;
         foreach (var e in events)
         {
-            sheetEvents.Cell(row, 1).SetValue((XLCellValue)e.Name);
+            sheetEvents.Cell(row, 1).SetValue(e.Name);
             // The DateOnly values become DateTime at midnight so the cell holds a real date. The
             // column format set below hides the time part.
-            sheetEvents.Cell(row, 2).SetValue((XLCellValue)e.EventDate.ToDateTime(TimeOnly.MinValue));
-            sheetEvents.Cell(row, 3).SetValue((XLCellValue)e.EndDate.ToDateTime(TimeOnly.MinValue));
-            sheetEvents.Cell(row, 4).SetValue((XLCellValue)StatusText(e.Status));
-            sheetEvents.Cell(row, 5).SetValue((XLCellValue)e.Currency);
-            sheetEvents.Cell(row, 6).SetValue((XLCellValue)JaNein(e.SkipDeliveryTracking));
-            sheetEvents.Cell(row, 7).SetValue((XLCellValue)JaNein(e.SkipStationTracking));
+            sheetEvents.Cell(row, 2).SetValue(e.EventDate.ToDateTime(TimeOnly.MinValue));
+            sheetEvents.Cell(row, 3).SetValue(e.EndDate.ToDateTime(TimeOnly.MinValue));
+            sheetEvents.Cell(row, 4).SetValue(StatusText(e.Status));
+            sheetEvents.Cell(row, 5).SetValue(e.Currency);
+            sheetEvents.Cell(row, 6).SetValue(JaNein(e.SkipDeliveryTracking));
+            sheetEvents.Cell(row, 7).SetValue(JaNein(e.SkipStationTracking));
             row++;
         }
         // Set on the whole column after the rows are written. The header in row 1 is text, so the
@@ -174,14 +174,14 @@ public class TenantExportService
         row = 2;
         foreach (var m in eventFiles)
         {
-            sheetMenu.Cell(row, 1).SetValue((XLCellValue)
+            sheetMenu.Cell(row, 1).SetValue(
                 eventNames.GetValueOrDefault(m.EventId, string.Empty));
-            sheetMenu.Cell(row, 2).SetValue((XLCellValue)
+            sheetMenu.Cell(row, 2).SetValue(
                 categoryNames.GetValueOrDefault(m.CategoryId, string.Empty));
-            sheetMenu.Cell(row, 3).SetValue((XLCellValue)m.ArticleName);
-            sheetMenu.Cell(row, 4).SetValue((XLCellValue)m.Price);
-            sheetMenu.Cell(row, 5).SetValue((XLCellValue)m.AvailableQuantity);
-            sheetMenu.Cell(row, 6).SetValue((XLCellValue)m.SortOrder);
+            sheetMenu.Cell(row, 3).SetValue(m.ArticleName);
+            sheetMenu.Cell(row, 4).SetValue(m.Price);
+            sheetMenu.Cell(row, 5).SetValue(m.AvailableQuantity);
+            sheetMenu.Cell(row, 6).SetValue(m.SortOrder);
             row++;
         }
         Finish(sheetMenu);
@@ -197,9 +197,9 @@ public class TenantExportService
         row = 2;
         foreach (var t in tables)
         {
-            sheetTables.Cell(row, 1).SetValue((XLCellValue)
+            sheetTables.Cell(row, 1).SetValue(
                 eventNames.GetValueOrDefault(t.EventId, string.Empty));
-            sheetTables.Cell(row, 2).SetValue((XLCellValue)t.Label);
+            sheetTables.Cell(row, 2).SetValue(t.Label);
             row++;
         }
         Finish(sheetTables);
@@ -221,12 +221,12 @@ public class TenantExportService
         row = 2;
         foreach (var s in stations)
         {
-            sheetStations.Cell(row, 1).SetValue((XLCellValue)
+            sheetStations.Cell(row, 1).SetValue(
                 eventNames.GetValueOrDefault(s.EventId, string.Empty));
-            sheetStations.Cell(row, 2).SetValue((XLCellValue)s.Name);
+            sheetStations.Cell(row, 2).SetValue(s.Name);
             // Names are joined with ", ". A station with no categories gets an empty cell. An
             // unknown id adds an empty entry, for example ", Getränke".
-            sheetStations.Cell(row, 3).SetValue((XLCellValue)
+            sheetStations.Cell(row, 3).SetValue(
                 string.Join(", ", s.CategoryIds.Select(
                     c => categoryNames.GetValueOrDefault(c, string.Empty))));
             row++;
@@ -266,18 +266,18 @@ public class TenantExportService
         {
             string eventName = eventNames.GetValueOrDefault(o.EventId, string.Empty);
             orderById[o.Id] = $"{eventName} #{o.OrderNumber}";
-            sheetOrders.Cell(row, 1).SetValue((XLCellValue)eventName);
-            sheetOrders.Cell(row, 2).SetValue((XLCellValue)o.OrderNumber);
-            sheetOrders.Cell(row, 3).SetValue((XLCellValue)o.TableLabel);
-            sheetOrders.Cell(row, 4).SetValue((XLCellValue)(o.CustomerName ?? string.Empty));
-            sheetOrders.Cell(row, 5).SetValue((XLCellValue)StatusText(o.Status));
-            sheetOrders.Cell(row, 6).SetValue((XLCellValue)JaNein(o.IsPaid));
+            sheetOrders.Cell(row, 1).SetValue(eventName);
+            sheetOrders.Cell(row, 2).SetValue(o.OrderNumber);
+            sheetOrders.Cell(row, 3).SetValue(o.TableLabel);
+            sheetOrders.Cell(row, 4).SetValue(o.CustomerName ?? string.Empty);
+            sheetOrders.Cell(row, 5).SetValue(StatusText(o.Status));
+            sheetOrders.Cell(row, 6).SetValue(JaNein(o.IsPaid));
             // The query already turned a missing payment method into an empty string, so no null
             // check is needed here.
-            sheetOrders.Cell(row, 7).SetValue((XLCellValue)o.PaymentMethod);
-            sheetOrders.Cell(row, 8).SetValue((XLCellValue)(o.Note ?? string.Empty));
-            sheetOrders.Cell(row, 9).SetValue((XLCellValue)o.TotalAmount);
-            sheetOrders.Cell(row, 10).SetValue((XLCellValue)o.CreatedAt);
+            sheetOrders.Cell(row, 7).SetValue(o.PaymentMethod);
+            sheetOrders.Cell(row, 8).SetValue(o.Note ?? string.Empty);
+            sheetOrders.Cell(row, 9).SetValue(o.TotalAmount);
+            sheetOrders.Cell(row, 10).SetValue(o.CreatedAt);
             row++;
         }
         Finish(sheetOrders);
@@ -305,22 +305,22 @@ public class TenantExportService
         row = 2;
         foreach (var i in orderItems)
         {
-            sheetItems.Cell(row, 1).SetValue((XLCellValue)
+            sheetItems.Cell(row, 1).SetValue(
                 orderById.GetValueOrDefault(i.OrderId, string.Empty));
-            sheetItems.Cell(row, 2).SetValue((XLCellValue)
+            sheetItems.Cell(row, 2).SetValue(
                 categoryNames.GetValueOrDefault(i.CategoryId, string.Empty));
-            sheetItems.Cell(row, 3).SetValue((XLCellValue)i.ArticleName);
-            sheetItems.Cell(row, 4).SetValue((XLCellValue)i.Quantity);
-            sheetItems.Cell(row, 5).SetValue((XLCellValue)i.UnitPrice);
+            sheetItems.Cell(row, 3).SetValue(i.ArticleName);
+            sheetItems.Cell(row, 4).SetValue(i.Quantity);
+            sheetItems.Cell(row, 5).SetValue(i.UnitPrice);
             // The line total is computed here and not read from the database. For example, 3 ×
             // 4.50 gives 13.50.
-            sheetItems.Cell(row, 6).SetValue((XLCellValue)(i.Quantity * i.UnitPrice));
-            sheetItems.Cell(row, 7).SetValue((XLCellValue)StatusText(i.Status));
-            sheetItems.Cell(row, 8).SetValue((XLCellValue)JaNein(i.IsDelivered));
+            sheetItems.Cell(row, 6).SetValue(i.Quantity * i.UnitPrice);
+            sheetItems.Cell(row, 7).SetValue(StatusText(i.Status));
+            sheetItems.Cell(row, 8).SetValue(JaNein(i.IsDelivered));
             // The delivery time is written only when present. Otherwise the cell stays blank
             // instead of showing a default date.
             if (i.DeliveredAt is DateTime delivered)
-                sheetItems.Cell(row, 9).SetValue((XLCellValue)delivered);
+                sheetItems.Cell(row, 9).SetValue(delivered);
             row++;
         }
         Finish(sheetItems);
@@ -336,7 +336,7 @@ public class TenantExportService
         // Titles are 0-based but worksheet columns are 1-based, hence c + 1.
         for (int c = 0; c < titles.Length; c++)
         {
-            sheet.Cell(1, c + 1).SetValue((XLCellValue)titles[c]);
+            sheet.Cell(1, c + 1).SetValue(titles[c]);
         }
         sheet.Row(1).Style.Font.Bold = true;
         // Keeps the header row visible while scrolling through long sheets.
