@@ -154,7 +154,7 @@ public class TenantExportService
         Finish(sheetEvents);
 
         // Blatt "Menükarte" - Artikel je Anlass mit Preis und Menge.
-        var eventFiles = await _db.EventArticles.AsNoTracking()
+        var menu = await _db.EventArticles.AsNoTracking()
             .OrderBy(m => m.EventId)
             .ThenBy(m => m.Article.Category.SortOrder)
             .ThenBy(m => m.SortOrder)
@@ -172,7 +172,7 @@ public class TenantExportService
         WriteHeader(sheetMenu, "Anlass", "Kategorie", "Artikel", "Preis",
             "Verfügbare Menge", "Reihenfolge");
         row = 2;
-        foreach (var m in eventFiles)
+        foreach (var m in menu)
         {
             sheetMenu.Cell(row, 1).SetValue(
                 eventNames.GetValueOrDefault(m.EventId, string.Empty));
