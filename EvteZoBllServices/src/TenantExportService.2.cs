@@ -162,14 +162,14 @@ public class TenantExportService
         // Artikel
         var articleSheet = workbook.AddWorksheet("Artikel");
         WriteHeader(articleSheet, "Kategorie", "Name", "Beschreibung", "Status");
-        var zeiceRow = 2;
+        var articleRow = 2;
         foreach (var a in articles)
         {
-            articleSheet.Cell(zeiceRow, 1).SetValue(categoryNames.GetValueOrDefault(a.CategoryId, string.Empty));
-            articleSheet.Cell(zeiceRow, 2).SetValue(a.Name);
-            articleSheet.Cell(zeiceRow, 3).SetValue(a.Description ?? string.Empty);
-            articleSheet.Cell(zeiceRow, 4).SetValue(AktivText(a.IsActive));
-            zeiceRow++;
+            articleSheet.Cell(articleRow, 1).SetValue(categoryNames.GetValueOrDefault(a.CategoryId, string.Empty));
+            articleSheet.Cell(articleRow, 2).SetValue(a.Name);
+            articleSheet.Cell(articleRow, 3).SetValue(a.Description ?? string.Empty);
+            articleSheet.Cell(articleRow, 4).SetValue(AktivText(a.IsActive));
+            articleRow++;
         }
         Finish(articleSheet);
 
