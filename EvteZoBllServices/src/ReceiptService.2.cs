@@ -85,42 +85,42 @@ public class ReceiptService
 
         var sb = new StringBuilder();
         sb.Append("<h2 style='margin-bottom:0'>Quittung</h2>");
-        // Every value taken from data goes through nr for HTML encoding, because the result is
+        // Every value taken from data goes through Html for HTML encoding, because the result is
         // sent as HTML mail.
-        sb.Append($"<p style='margin-top:.2em'><strong>{nr(clubName)}</strong>");
+        sb.Append($"<p style='margin-top:.2em'><strong>{Html(clubName)}</strong>");
         if (order.Event is not null)
-            sb.Append($" – {nr(order.Event.Name)}");
+            sb.Append($" – {Html(order.Event.Name)}");
         sb.Append("</p>");
         // CreatedAt is converted with the server's local time zone, not the recipient's.
         sb.Append($"<p>Bestellung <strong>#{order.OrderNumber}</strong> vom {order.CreatedAt.ToLocalTime():dd.MM.yyyy HH:mm}");
         if (order.Table is not null)
-            sb.Append($" · {nr(order.Table.Label)}");
+            sb.Append($" · {Html(order.Table.Label)}");
         if (!string.IsNullOrWhiteSpace(order.CustomerName))
-            sb.Append($" · {nr(order.CustomerName)}");
+            sb.Append($" · {Html(order.CustomerName)}");
         sb.Append("</p>");
 
         sb.Append("<table style='border-collapse:collapse'>");
         foreach (var i in order.Items)
         {
             sb.Append("<tr>");
-            sb.Append($"<td style='padding:2px 12px 2px 0'>{i.Quantity} × {nr(i.ArticleName)}</td>");
+            sb.Append($"<td style='padding:2px 12px 2px 0'>{i.Quantity} × {Html(i.ArticleName)}</td>");
             sb.Append($"<td style='padding:2px 0;text-align:right'>{Money(i.Quantity * i.UnitPrice)}</td>");
             sb.Append("</tr>");
         }
         sb.Append("<tr><td style='padding:6px 12px 2px 0;border-top:1px solid #999'><strong>Total</strong></td>");
         // The total comes from the stored TotalAmount, not from the summed line values, so both
         // can differ.
-        sb.Append($"<td style='padding:6px 0 2px;border-top:1px solid #999;text-align:right'><strong>{nr(currency)} {Money(order.TotalAmount)}</strong></td></tr>");
+        sb.Append($"<td style='padding:6px 0 2px;border-top:1px solid #999;text-align:right'><strong>{Html(currency)} {Money(order.TotalAmount)}</strong></td></tr>");
         sb.Append("</table>");
 
         var method = order.PaymentMethod;
         // The method name is shown in brackets only when the order has a payment method.
-        sb.Append($"<p>Der Betrag wurde <strong>bezahlt</strong>{(method is null ? string.Empty : " (" + nr(method.Name) + ")")}. Vielen Dank!</p>");
+        sb.Append($"<p>Der Betrag wurde <strong>bezahlt</strong>{(method is null ? string.Empty : " (" + Html(method.Name) + ")")}. Vielen Dank!</p>");
         return sb.ToString();
     }
 
     /// <summary>
     /// Null becomes an empty string before encoding, so missing names render as nothing.
     /// </summary>
-    internal static string nr(string? s) => WebUtility.HtmlEncode(s ?? string.Empty);
+    internal static string Html(string? s) => WebUtility.HtmlEncode(s ?? string.Empty);
 }
