@@ -27,14 +27,14 @@ public class EventService(ApplicationDbContext db)
     /// </summary>
     public async Task<ServiceResult<Event>> CreateEventAsync(string name, DateOnly eventDate, DateOnly? endDate)
     {
-        var (start, date, error) = NormalizeDates(eventDate, endDate);
+        var (start, end, error) = NormalizeDates(eventDate, endDate);
         if (error is not null)
         {
             return ServiceResult<Event>.Fail(error);
         }
 
         // New events always start in Manage mode. The name is stored trimmed.
-        var e = new Event { Name = name.Trim(), EventDate = start, EndDate = date, Status = EventStatus.Manage };
+        var e = new Event { Name = name.Trim(), EventDate = start, EndDate = end, Status = EventStatus.Manage };
         db.Events.Add(e);
         await db.SaveChangesAsync();
         return ServiceResult<Event>.Success(e);
@@ -52,7 +52,7 @@ public class EventService(ApplicationDbContext db)
             return ServiceResult.Fail("Anlass nicht gefunden.");
         }
 
-        var (start, date, error) = NormalizeDates(eventDate, endDate);
+        var (start, end, error) = NormalizeDates(eventDate, endDate);
         if (error is not null)
         {
             return ServiceResult.Fail(error);
@@ -61,7 +61,7 @@ public class EventService(ApplicationDbContext db)
         // The status is left unchanged here; SetStatusAsync is the only place that changes it.
         e.Name = name.Trim();
         e.EventDate = start;
-        e.EndDate = date;
+        e.EndDate = end;
         await db.SaveChangesAsync();
         return ServiceResult.Success();
     }
