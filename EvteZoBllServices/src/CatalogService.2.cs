@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading.Tasks;
 using EvteZo.Dal;
 using EvteZo.Dal.Entities;
 using EvteZo.Common;

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace EvteZo.Bll.Services;
 
 /// <summary>One numeric cell of the usage matrix - a count plus, where the feature is a share of a denominator, the basis behind it.</summary>

@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading.Tasks;
 using EvteZo.Bll.Security;
 using EvteZo.Common;
 using EvteZo.Common.Dtos;

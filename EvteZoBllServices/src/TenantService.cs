@@ -1,4 +1,3 @@
-using System.Linq;
 using EvteZo.Bll.Security;
 using EvteZo.Common;
 using EvteZo.Common.Dtos;
