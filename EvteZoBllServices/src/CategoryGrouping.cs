@@ -31,7 +31,7 @@ public static class CategoryGrouping
                 return new CategoryGroup<T>
                 {
                     Id = g.Key,
-                    Name = (string?)cat?.Name ?? "—",
+                    Name = cat?.Name ?? "—",
                     SortOrder = cat?.SortOrder ?? 0,
                     Items = g.ToList(),
                 };
