@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using EvteZo.Bll;
 using EvteZo.Bll.Services;
 using EvteZo.Web.Areas.Admin.Models;
 using Microsoft.AspNetCore.Mvc;
@@ -9,13 +10,13 @@ namespace EvteZo.Web.Areas.Admin.Controllers;
 /// <summary>Stationen eines Events verwalten inkl. Kategorie-Zuordnung.</summary>
 public class StationsController : AdminBaseController
 {
-    private readonly EvteZo.Bll.Services.EventService _events;
-    private readonly EvteZo.Bll.Services.CatalogService _catalog;
-    private readonly EvteZo.Bll.Services.QrCodeService _qr;
-    private readonly EvteZo.Bll.IEmailSender _emailSender;
+    private readonly EventService _events;
+    private readonly CatalogService _catalog;
+    private readonly QrCodeService _qr;
+    private readonly IEmailSender _emailSender;
 
-    public StationsController(EvteZo.Bll.Services.EventService events, EvteZo.Bll.Services.CatalogService catalog,
-                              EvteZo.Bll.Services.QrCodeService qr, EvteZo.Bll.IEmailSender emailSender)
+    public StationsController(EventService events, CatalogService catalog,
+                              QrCodeService qr, IEmailSender emailSender)
     {
         _events = events;
         _catalog = catalog;
@@ -28,7 +29,7 @@ public class StationsController : AdminBaseController
     /// needs the full list alongside them.
     /// </summary>
     [HttpGet]
-    public async Task<IActionResult> Index(System.Guid eventId)
+    public async Task<IActionResult> Index(Guid eventId)
     {
         var evt = await _events.GetEventAsync(eventId);
         if (evt is null) return NotFound();
@@ -39,7 +40,7 @@ public class StationsController : AdminBaseController
     }
 
     [HttpGet]
-    public async Task<IActionResult> Create(System.Guid eventId)
+    public async Task<IActionResult> Create(Guid eventId)
     {
         var evt = await _events.GetEventAsync(eventId);
         if (evt is null) return NotFound();
@@ -49,7 +50,7 @@ public class StationsController : AdminBaseController
 
     [HttpPost]
     [ValidateAntiForgeryToken]
-    public async Task<IActionResult> Create(System.Guid eventId, StationFormViewModel model)
+    public async Task<IActionResult> Create(Guid eventId, StationFormViewModel model)
     {
         // The route eventId overrides any posted value, so the new station, the redirect and the
         // re-rendered form all use the same event.
@@ -62,7 +63,7 @@ public class StationsController : AdminBaseController
     }
 
     [HttpGet]
-    public async Task<IActionResult> Edit(System.Guid id)
+    public async Task<IActionResult> Edit(Guid id)
     {
         var st = await _events.GetStationAsync(id);
         if (st is null) return NotFound();
@@ -79,7 +80,7 @@ public class StationsController : AdminBaseController
 
     [HttpPost]
     [ValidateAntiForgeryToken]
-    public async Task<IActionResult> Edit(System.Guid id, System.Guid eventId, StationFormViewModel model)
+    public async Task<IActionResult> Edit(Guid id, Guid eventId, StationFormViewModel model)
     {
         // Route and form ids override whatever the model bound, so the station updated is always
         // the one in the URL.
@@ -114,7 +115,7 @@ public class StationsController : AdminBaseController
 
     [HttpPost]
     [ValidateAntiForgeryToken]
-    public async Task<IActionResult> Delete(System.Guid id, System.Guid eventId)
+    public async Task<IActionResult> Delete(Guid id, Guid eventId)
     {
         await _events.DeleteStationAsync(id);
         return RedirectToAction(nameof(Index), new { eventId });
@@ -125,7 +126,7 @@ public class StationsController : AdminBaseController
     [HttpPost]
     [ValidateAntiForgeryToken]
     [EnableRateLimiting("mail")]
-    public async Task<IActionResult> SendDeliveryLink(System.Guid eventId, string recipient)
+    public async Task<IActionResult> SendDeliveryLink(Guid eventId, string recipient)
     {
         var evt = await _events.GetEventAsync(eventId);
         if (evt is null) return NotFound();
@@ -149,7 +150,7 @@ public class StationsController : AdminBaseController
     [HttpPost]
     [ValidateAntiForgeryToken]
     [EnableRateLimiting("mail")]
-    public async Task<IActionResult> SendAccessLink(System.Guid id, System.Guid eventId, string recipient)
+    public async Task<IActionResult> SendAccessLink(Guid id, Guid eventId, string recipient)
     {
         var station = await _events.GetStationAsync(id);
         if (station is null) return NotFound();

@@ -8,15 +8,15 @@ namespace EvteZo.Web.Areas.Admin.Controllers;
 /// <summary>Tische eines Events verwalten.</summary>
 public class TablesController : AdminBaseController
 {
-    private readonly EvteZo.Bll.Services.EventService _events;
+    private readonly EventService _events;
 
-    public TablesController(EvteZo.Bll.Services.EventService events)
+    public TablesController(EventService events)
     {
         _events = events;
     }
 
     [HttpGet]
-    public async Task<IActionResult> Index(System.Guid eventId)
+    public async Task<IActionResult> Index(Guid eventId)
     {
         var evt = await _events.GetEventAsync(eventId);
         if (evt is null) return NotFound();
@@ -30,7 +30,7 @@ public class TablesController : AdminBaseController
     /// </summary>
     [HttpPost]
     [ValidateAntiForgeryToken]
-    public async Task<IActionResult> Add(System.Guid eventId, string label)
+    public async Task<IActionResult> Add(Guid eventId, string label)
     {
         if (!string.IsNullOrWhiteSpace(label))
         {
@@ -41,7 +41,7 @@ public class TablesController : AdminBaseController
 
     [HttpPost]
     [ValidateAntiForgeryToken]
-    public async Task<IActionResult> AddBulk(System.Guid eventId, string prefix, int count)
+    public async Task<IActionResult> AddBulk(Guid eventId, string prefix, int count)
     {
         // Only 1 to 200 tables per request are accepted. A blank prefix or an out-of-range count
         // redirects without adding tables or showing an error.
@@ -58,7 +58,7 @@ public class TablesController : AdminBaseController
     /// </summary>
     [HttpPost]
     [ValidateAntiForgeryToken]
-    public async Task<IActionResult> Delete(System.Guid id, System.Guid eventId)
+    public async Task<IActionResult> Delete(Guid id, Guid eventId)
     {
         this.Report(await _events.DeleteTableAsync(id), "Tisch gelöscht.");
         return RedirectToAction(nameof(Index), new { eventId });
@@ -66,7 +66,7 @@ public class TablesController : AdminBaseController
 
     [HttpPost]
     [ValidateAntiForgeryToken]
-    public async Task<IActionResult> DeleteAll(System.Guid eventId)
+    public async Task<IActionResult> DeleteAll(Guid eventId)
     {
         this.Report(await _events.DeleteAllTablesAsync(eventId), "Alle Tische wurden gelöscht.");
         return RedirectToAction(nameof(Index), new { eventId });

@@ -8,9 +8,9 @@ namespace EvteZo.Web.Areas.Admin.Controllers;
 /// <summary>Benutzerverwaltung (mehrere Logins pro Mandant). Anlegen / Bearbeiten / Löschen.</summary>
 public class UsersController : AdminBaseController
 {
-    private readonly EvteZo.Bll.Services.UserService _userService;
+    private readonly UserService _userService;
 
-    public UsersController(EvteZo.Bll.Services.UserService userService)
+    public UsersController(UserService userService)
     {
         _userService = userService;
     }
@@ -46,7 +46,7 @@ public class UsersController : AdminBaseController
     }
 
     [HttpGet]
-    public async Task<IActionResult> Edit(System.Guid id)
+    public async Task<IActionResult> Edit(Guid id)
     {
         var user = await _userService.GetUserAsync(TenantId, id);
         if (user is null) return NotFound();
@@ -71,7 +71,7 @@ public class UsersController : AdminBaseController
 
     [HttpPost]
     [ValidateAntiForgeryToken]
-    public async Task<IActionResult> Delete(System.Guid id)
+    public async Task<IActionResult> Delete(Guid id)
     {
         var result = await _userService.DeleteUserAsync(TenantId, id);
         if (!result.Succeeded)
@@ -84,7 +84,7 @@ public class UsersController : AdminBaseController
 
     [HttpPost]
     [ValidateAntiForgeryToken]
-    public async Task<IActionResult> ResetTwoFactor(System.Guid id)
+    public async Task<IActionResult> ResetTwoFactor(Guid id)
     {
         // The success text tells the admin that the user can then sign in with the password only.
         var result = await _userService.ResetTwoFactorAsync(TenantId, id);
