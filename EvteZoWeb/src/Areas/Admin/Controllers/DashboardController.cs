@@ -1,5 +1,4 @@
 using EvteZo.Bll.Services;
-using EvteZo.Web.Areas.Admin.Controllers;
 using Microsoft.AspNetCore.Mvc;
 
 namespace EvteZo.Web.Areas.Admin.Controllers;

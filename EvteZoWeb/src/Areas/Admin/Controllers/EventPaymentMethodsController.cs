@@ -1,7 +1,5 @@
 using EvteZo.Bll.Services;
-using EvteZo.Common.Enums;
 using EvteZo.Web.Areas.Admin.Models;
-using EvteZo.Web.Controllers;
 using Microsoft.AspNetCore.Mvc;
 
 namespace EvteZo.Web.Areas.Admin.Controllers;

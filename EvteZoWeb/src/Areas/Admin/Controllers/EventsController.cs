@@ -1,8 +1,6 @@
 using EvteZo.Bll.Services;
 using EvteZo.Common.Enums;
-using EvteZo.Dal.Entities;
 using EvteZo.Web.Areas.Admin.Models;
-using EvteZo.Web.Controllers;
 using EvteZo.Web.Infrastructure;
 using Microsoft.AspNetCore.Mvc;
 

@@ -1,4 +1,3 @@
-using EvteZo.Web.Controllers;
 using Microsoft.AspNetCore.Mvc;
 
 namespace EvteZo.Web.Areas.Admin.Controllers;

@@ -1,5 +1,3 @@
-using EvteZo.Web.Areas.Admin.Models;
-using EvteZo.Web.Controllers;
 using EvteZo.Web.Infrastructure;
 using Microsoft.AspNetCore.Mvc;
 

@@ -1,7 +1,5 @@
 using EvteZo.Bll.Services;
-using EvteZo.Dal.Entities;
 using EvteZo.Web.Areas.Admin.Models;
-using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 
 namespace EvteZo.Web.Areas.Admin.Controllers

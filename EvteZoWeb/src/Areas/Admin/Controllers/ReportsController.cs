@@ -1,7 +1,5 @@
 using System.Text;
 using EvteZo.Bll.Services;
-using EvteZo.Dal.Entities;
-using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 
 namespace EvteZo.Web.Areas.Admin.Controllers

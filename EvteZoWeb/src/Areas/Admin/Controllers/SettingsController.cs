@@ -2,7 +2,6 @@ using EvteZo.Bll.Services;
 using EvteZo.Dal.Entities;
 using EvteZo.Web.Areas.Admin.Models;
 using EvteZo.Web.Infrastructure;
-using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.RateLimiting;

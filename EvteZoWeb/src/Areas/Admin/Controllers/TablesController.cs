@@ -1,4 +1,3 @@
-using System.ComponentModel.DataAnnotations;
 using EvteZo.Bll.Services;
 using EvteZo.Web.Infrastructure;
 using Microsoft.AspNetCore.Mvc;
