@@ -1,6 +1,5 @@
 using EvteZo.Bll.Services;
 using EvteZo.Dal;
-using EvteZo.Dal.Models.Options;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
