@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Linq;
 using System.Text;
 using EvteZo.Bll.Services;
 using EvteZo.Web.Areas.Admin.Models;

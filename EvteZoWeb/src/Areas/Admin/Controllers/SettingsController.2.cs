@@ -4,11 +4,9 @@ using EvteZo.Common;
 using EvteZo.Dal.Entities;
 using EvteZo.Web.Areas.Admin.Models;
 using EvteZo.Web.Infrastructure;
-using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using System.ComponentModel.DataAnnotations;
-using System.IO;
 
 namespace EvteZo.Web.Areas.Admin.Controllers;
 
