@@ -45,7 +45,7 @@ public class BroadcastController : Controller
     [HttpPost]
     [ValidateAntiForgeryToken]
     // Mails kosten: der Versand ist gegen E-Mail-Bombing am Mail-Limiter
-    // begrenzt statt am hohen Allgemein-Limit (6.6.1).
+    // begrenzt statt am hohen Allgemein-Limit.
     [Microsoft.AspNetCore.RateLimiting.EnableRateLimiting("mail")]
     public async Task<IActionResult> Index(BroadcastViewModel model)
     {

@@ -6,7 +6,7 @@ using Microsoft.AspNetCore.Mvc;
 namespace EvteZo.Web.Areas.Platform.Controllers;
 
 /// <summary>
-/// Aggregierte Systemstatistiken (Plan 6.6.1): ausschließlich über
+/// Aggregierte Systemstatistiken: ausschließlich über
 /// <see cref="PlatformStatisticsService"/> (globaler Aggregatzugriff
 /// systemadmin/platform_stats) aggregiert — KEINE Begegnungsdaten
 /// veranstaltungsübergreifend. Ausschließlich SuperAdmin.
@@ -21,7 +21,7 @@ public class StatisticsController : Controller
     public StatisticsController(PlatformStatisticsService statistics, FeatureUsageService usage)
         => (_statistics, _usage) = (statistics, usage);
 
-    /// <summary>Nutzungsstatistik: welche Vereine nutzen welche Funktionen (6.6.1).</summary>
+    /// <summary>Nutzungsstatistik: welche Vereine nutzen welche Funktionen.</summary>
     public async Task<IActionResult> Usage()
     {
         // Usage and Index both build their periods from today's date through BuildPeriods.
