@@ -131,11 +131,11 @@ public class TenantsController : Controller
         // HttpOnly keeps the acting cookies out of page scripts; Lax still sends them on the
         // redirect into the Admin area. Secure follows the request scheme so the cookies also work
         // over plain HTTP.
-        var cookieOpts = new Microsoft.AspNetCore.Http.CookieOptions
+        var cookieOpts = new CookieOptions
         {
             IsEssential = true,
             HttpOnly = true,
-            SameSite = Microsoft.AspNetCore.Http.SameSiteMode.Lax,
+            SameSite = SameSiteMode.Lax,
             Secure = Request.IsHttps
         };
 

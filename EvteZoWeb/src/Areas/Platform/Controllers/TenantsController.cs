@@ -2,7 +2,6 @@ using EvteZo.Bll.Services;
 using EvteZo.Web.Areas.Platform.Models;
 using EvteZo.Web.Infrastructure;
 using Microsoft.AspNetCore.Authorization;
-using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 
 namespace EvteZo.Web.Areas.Platform.Controllers;
