@@ -48,7 +48,7 @@ public class BoardController : CrewBaseController
     {
         // Accept and Complete share one call and differ only in the target status; the user name
         // is passed along and may be null.
-        await _board.AdvanceAsync(id, orderId, OrderItemStatus.InPrep, User.Identity?.Name);
+        await _board.AdvanceAsync(id, orderId, OrderItemStatus.InPreparation, User.Identity?.Name);
         return Ok();
     }
 
