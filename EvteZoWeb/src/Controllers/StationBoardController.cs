@@ -11,9 +11,9 @@ using Microsoft.Extensions.Options;
 namespace EvteZo.Web.Controllers;
 
 /// <summary>
-/// (6.7, Phase 2) Digitale Anzeigetafel einer Station: anonym per QR-Link/Scan,
+/// Digitale Anzeigetafel einer Station: anonym per QR-Link/Scan,
 /// scope-signiert (StationQrId) und an die Station gebunden. Stationsaktionen:
-/// Annehmen/Fertig/Zurueck/Stornieren. Passkey/Berechtigungsmodell: Masterplan 7.8.
+/// Annehmen/Fertig/Zurueck/Stornieren.
 /// </summary>
 [AllowAnonymous]
 [Route("b")]
@@ -73,7 +73,7 @@ public class StationBoardController : Controller
     /// <summary>
     /// Stationsaktion Workflow-Schritt: Annehmen (New, Personal/Ausgabe)
     /// oder Fertig (InProgress erreicht, Essensausgabe). Tenant + Event
-    /// serverseitig autorisiert; Scan-Passkey untergeordnet (7.8).
+    /// serverseitig autorisiert; Scan-Passkey untergeordnet.
     /// </summary>
     [HttpPost("{stationId:guid}/accept")]
     [ValidateAntiForgeryToken]
@@ -105,7 +105,7 @@ public class StationBoardController : Controller
         return Ok();
     }
 
-    /// <summary>Voller Reset (§7: die nachkommende Position bestimmt das Ergebnis).</summary>
+    /// <summary>Voller Reset (die nachkommende Position bestimmt das Ergebnis).</summary>
     [HttpPost("{stationId:guid}/back")]
     [ValidateAntiForgeryToken]
     public async Task<IActionResult> Back(Guid stationId, string t, Guid orderId)
@@ -121,7 +121,7 @@ public class StationBoardController : Controller
     }
 
     /// <summary>
-    /// (6.7 / §22.9.1) Stationsaktion Stornieren: bricht die Bestellung ab
+    /// Stationsaktion Stornieren: bricht die Bestellung ab
     /// (Sperre aufheben, Bekanntgabe, Audit) — von der Station aus bekannte
     /// Bestellungen verwaltbar. Tenant + Event serverseitig autorisiert.
     /// </summary>
@@ -172,7 +172,7 @@ public class StationBoardController : Controller
             return null;
         }
 
-        // Anzeige muenzengenau: Waehrung des Veranstaltungstags (6.5.1).
+        // Anzeige muenzengenau: Waehrung des Veranstaltungstags.
         _currency.UseEvent(station.Event);
 
         return station;
