@@ -7,6 +7,7 @@ using EvteZo.Web.Infrastructure;
 using EvteZo.Web.Models.Delivery;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Options;
 
 namespace EvteZo.Web.Controllers
 {
@@ -23,9 +24,9 @@ namespace EvteZo.Web.Controllers
         private readonly OrderService _orders;
         private readonly PaymentMethodService _payments;
         private readonly CurrencyProvider _currency;
-        private readonly Microsoft.Extensions.Options.IOptions<EvteZo.Bll.QrOptions> _qrOptions;
+        private readonly IOptions<QrOptions> _qrOptions;
 
-        public DeliveryAccessController(BoardService board, OrderService orders, PaymentMethodService payments, CurrencyProvider currency, Microsoft.Extensions.Options.IOptions<EvteZo.Bll.QrOptions> qrOptions)
+        public DeliveryAccessController(BoardService board, OrderService orders, PaymentMethodService payments, CurrencyProvider currency, IOptions<QrOptions> qrOptions)
         {
             _board = board;
             _orders = orders;
@@ -271,7 +272,7 @@ namespace EvteZo.Web.Controllers
         /// Token- und Zweckprüfung sowie Mandanten-Fencing: der Mandant der Veranstaltung
         /// wird für die Anfrage gesetzt. Liefert die offene Veranstaltung oder null.
         /// </summary>
-        private async Task<EvteZo.Dal.Entities.Event?> AuthorizeAsync(Guid eventId, string? token)
+        private async Task<Event?> AuthorizeAsync(Guid eventId, string? token)
         {
             // The token must validate for the scope "delivery" and this eventId. A token issued
             // for another purpose or event is refused.
