@@ -100,8 +100,8 @@ public class SmtpEmailSender(
             client.Timeout = 30_000;
             // With Auto, MailKit chooses the encryption from the port and the server's offer. None
             // always connects in plain text.
-            var socket = smtp.UseSsl ? SecureSocketOptions.Auto : SecureSocketOptions.None;
-            await client.ConnectAsync(smtp.Host, smtp.Port, socket);
+            var socketOptions = smtp.UseSsl ? SecureSocketOptions.Auto : SecureSocketOptions.None;
+            await client.ConnectAsync(smtp.Host, smtp.Port, socketOptions);
             if (!string.IsNullOrWhiteSpace(smtp.User))
             {
                 // Secrets are stored encrypted and only decrypted here at use.
