@@ -29,11 +29,11 @@ public static class UploadedImage
     {
         // The codec reads only the header, so the pixel limit is checked before Decode allocates
         // the full bitmap. The long cast stops Width × Height overflowing int, e.g. 50000 × 50000.
-        using (var spy = SKCodec.Create(new MemoryStream(input)))
+        using (var codec = SKCodec.Create(new MemoryStream(input)))
         {
-            if (spy is null)
+            if (codec is null)
                 throw new InvalidOperationException("Das Bild konnte nicht gelesen werden.");
-            if ((long)spy.Info.Width * spy.Info.Height > MaxPixels)
+            if ((long)codec.Info.Width * codec.Info.Height > MaxPixels)
                 throw new InvalidOperationException("Das Bild hat zu viele Pixel.");
         }
 
