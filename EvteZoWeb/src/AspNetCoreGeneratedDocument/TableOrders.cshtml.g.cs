@@ -69,7 +69,7 @@ namespace AspNetCoreGeneratedDocument
                 {
                     foreach (var o in Model.Orders)
                     {
-                        bool canDo = EvteZo.Bll.Services.OrderService.CanCancel(o);
+                        bool canCancel = EvteZo.Bll.Services.OrderService.CanCancel(o);
 
                         WriteLiteral("            <div class=\"card mb-2\"><div class=\"card-body\">\n                <div class=\"d-flex align-items-baseline justify-content-between\">\n                    <div>\n                        <span class=\"fs-4 fw-bold\">#");
                         Write(o.OrderNumber);
@@ -93,7 +93,7 @@ namespace AspNetCoreGeneratedDocument
                             WriteLiteral("</span></span></li>\n");
                         }
                         WriteLiteral("                </ul>\n");
-                        if (canDo)
+                        if (canCancel)
                         {
                             WriteLiteral("                    ");
                             WriteLiteral("<form method=\"post\"");
