@@ -89,7 +89,7 @@ namespace AspNetCoreGeneratedDocument
                             WriteLiteral(" <span class=\"text-muted\">· <span class=\"amount\">");
                             Write(Currency.Code);
                             WriteLiteral(" ");
-                            Write(Currency.Format((decimal)it.Quantity * it.UnitPrice));
+                            Write(Currency.Format(it.Quantity * it.UnitPrice));
                             WriteLiteral("</span></span></li>\n");
                         }
                         WriteLiteral("                </ul>\n");
