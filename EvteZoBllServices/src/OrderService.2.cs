@@ -38,7 +38,7 @@ public class OrderService
     }
 
     /// <summary>
-    /// The event menu: which kiosk articles are live and how many are left.
+    /// The event menu: which event articles are live and how many are left.
     /// </summary>
     public Task<List<EventArticle>> GetMenuAsync(Guid eventId) =>
         _db.EventArticles
@@ -359,7 +359,7 @@ public class OrderService
             return ServiceResult<Order>.Fail("Für diesen Anlass werden derzeit keine Bestellungen angenommen.");
         }
 
-        var kioskArticles = await _db.EventArticles
+        var eventArticles = await _db.EventArticles
             .IgnoreQueryFilters()
             .Include(ea => ea.Article)
             .Where(ea => ea.EventId == eventId && requested.Keys.Contains(ea.Id))
@@ -370,36 +370,36 @@ public class OrderService
 
         // Requested ids that match no article of this event are silently skipped; only when none
         // match does the empty-items check below fail the order.
-        foreach (var kioskArticle in kioskArticles)
+        foreach (var eventArticle in eventArticles)
         {
-            var qty = requested[kioskArticle.Id];
-            if (!kioskArticle.IsAvailable)
+            var qty = requested[eventArticle.Id];
+            if (!eventArticle.IsAvailable)
             {
-                return ServiceResult<Order>.Fail($"'{kioskArticle.Article.Name}' ist nicht mehr verfügbar.");
+                return ServiceResult<Order>.Fail($"'{eventArticle.Article.Name}' ist nicht mehr verfügbar.");
             }
             // Stock is checked against the value read in this attempt; a concurrent deduction
             // between read and save surfaces as a retryable error and the whole attempt is redone.
-            if (qty > kioskArticle.AvailableQuantity)
+            if (qty > eventArticle.AvailableQuantity)
             {
                 return ServiceResult<Order>.Fail(
-                    $"Von '{kioskArticle.Article.Name}' sind nur noch {kioskArticle.AvailableQuantity} verfügbar.");
+                    $"Von '{eventArticle.Article.Name}' sind nur noch {eventArticle.AvailableQuantity} verfügbar.");
             }
 
             // Reserve stock for the ordered quantity.
-            kioskArticle.AvailableQuantity -= qty;
+            eventArticle.AvailableQuantity -= qty;
 
             // Price is taken from the event article at order time and copied into the item, e.g. 3
             // × 4.50 adds 13.50 to the total, so later price changes don't alter placed orders.
-            totalAmount += qty * kioskArticle.Price;
+            totalAmount += qty * eventArticle.Price;
             items.Add(new OrderItem
             {
-                TenantId = kioskArticle.TenantId,
-                EventArticleId = kioskArticle.Id,
-                CategoryId = kioskArticle.Article.CategoryId,
-                ArticleName = kioskArticle.Article.Name,
-                AdultsOnly = kioskArticle.Article.AdultsOnly,
+                TenantId = eventArticle.TenantId,
+                EventArticleId = eventArticle.Id,
+                CategoryId = eventArticle.Article.CategoryId,
+                ArticleName = eventArticle.Article.Name,
+                AdultsOnly = eventArticle.Article.AdultsOnly,
                 Quantity = qty,
-                UnitPrice = kioskArticle.Price,
+                UnitPrice = eventArticle.Price,
                 Status = OrderItemStatus.Pending,
             });
         }
