@@ -1,4 +1,3 @@
-using System.Linq.Expressions;
 using EvteZo.Common;
 using EvteZo.Common.Enums;
 using EvteZo.Dal;

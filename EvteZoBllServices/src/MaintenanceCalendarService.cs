@@ -1,5 +1,4 @@
 using EvteZo.Dal;
-using EvteZo.Dal.Entities;
 using Microsoft.EntityFrameworkCore;
 
 namespace EvteZo.Bll.Services;

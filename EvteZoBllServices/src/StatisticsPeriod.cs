@@ -1,7 +1,3 @@
-using EvteZo.Common;
-using EvteZo.Dal;
-using Microsoft.EntityFrameworkCore;
-
 namespace EvteZo.Bll.Services;
 
 /// <summary>A named date range used as the basis for the statistics.</summary>

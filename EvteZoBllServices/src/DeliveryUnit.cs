@@ -1,6 +1,3 @@
-using EvteZo.Dal.Entities;
-using Microsoft.EntityFrameworkCore;
-
 namespace EvteZo.Bll.Services;
 
 /// <summary>
