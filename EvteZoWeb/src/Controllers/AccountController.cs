@@ -1,4 +1,3 @@
-using System.ComponentModel.DataAnnotations;
 
 using EvteZo.Bll;
 using EvteZo.Bll.Services;

@@ -1,7 +1,6 @@
 using EvteZo.Bll.Services;
 using EvteZo.Dal.Entities;
 using EvteZo.Bll;
-using EvteZo.Common;
 using EvteZo.Common.Security;
 using EvteZo.Web.Infrastructure;
 using EvteZo.Web.Models.Delivery;

@@ -4,7 +4,7 @@ using Microsoft.AspNetCore.Html;
 namespace EvteZo.Web.Infrastructure;
 
 /// <summary>
-/// HTML rendering of article labels carrying the <c>*JS*</c> adults-only marker (<see cref="ArticleNames"/>) in a
+/// HTML rendering of article labels carrying the <c>*JS*</c> adults-only marker (<see cref="ArticleLabel"/>) in a
 /// colour-mapped element.
 /// </summary>
 public static class ArticleLabelHtml

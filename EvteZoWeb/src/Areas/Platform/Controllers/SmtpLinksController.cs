@@ -1,7 +1,6 @@
 using EvteZo.Bll.Services;
 using EvteZo.Bll;
 using EvteZo.Web.Areas.Platform.Models;
-using EvteZo.Web.Infrastructure;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 

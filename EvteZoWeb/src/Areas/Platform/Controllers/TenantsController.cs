@@ -1,6 +1,5 @@
 using EvteZo.Bll.Services;
 using EvteZo.Web.Areas.Platform.Models;
-using EvteZo.Web.Infrastructure;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 
